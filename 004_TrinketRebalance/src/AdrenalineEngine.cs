@@ -1,0 +1,17 @@
+namespace TrinketRebalance
+{
+    // Event sources.
+    internal enum Src
+    {
+        /// <summary>
+        /// Unknown is listed first, so it is the default Src value.
+        /// </summary>
+        Unknown, AttackUse, AreaHit, MeleeHit, MeleeMiss, ProjectileHit, Block, Parry,
+        HitTaken, Stagger, StaggerRpc, PerfectDodge, GuardianPower, Drain,
+        Dodge, Swimming, ForsakenTick
+    }
+
+    // Growth announcement categories.
+    internal enum Act { None, MeleeHit, ProjectileHit, StaffAttack, Block, Parry, PerfectDodge,
+        Dodge, Stagger }
+}
