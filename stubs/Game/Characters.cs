@@ -16,7 +16,7 @@ public partial class Character : MonoBehaviour
     protected SEMan m_seman;
     protected bool m_dead;
 
-    protected virtual void Awake()
+    public virtual void Awake()
     {
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
@@ -102,7 +102,7 @@ public partial class Player : Humanoid
     private string m_playerName = "Stranger";
     private long m_playerID = 1L;
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         s_players.Add(this);
@@ -137,7 +137,7 @@ public partial class Skills : MonoBehaviour
     {
         None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
         ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14,
-        Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107,
+        Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Dodge = 108,
         Ride = 110, All = 999
     }
 

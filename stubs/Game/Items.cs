@@ -252,8 +252,11 @@ public partial class ItemDrop : MonoBehaviour
             {
                 sb.AppendFormat(CultureInfo.InvariantCulture, "\n$item_staminause: <color=orange>{0}</color>", item.m_shared.m_attack.m_attackStamina);
             }
+            AppendStatusEffectTooltip(item, qualityLevel, sb);
             return sb.ToString();
         }
+
+        static partial void AppendStatusEffectTooltip(ItemData item, int qualityLevel, StringBuilder sb);
     }
 
     private void Awake()

@@ -274,7 +274,7 @@ public partial class ZNetScene : MonoBehaviour
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
-    private void Awake()
+    public void Awake()
     {
         m_instance = this;
         foreach (GameObject p in m_prefabs.Concat(m_nonNetViewPrefabs)) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;

@@ -1,0 +1,38 @@
+// Stand-in for the game's Piece (what the parts call): every placed piece in s_allPieces, and the
+// ghost layer of a piece still being placed.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Piece : StaticTarget
+{
+    private static readonly List<Piece> s_allPieces = new List<Piece>();
+    private static int s_ghostLayer;
+
+    private ZNetView m_nview;
+
+    public static List<Piece> GetAllPieces()
+    {
+        return s_allPieces;
+    }
+
+    private void Awake()
+    {
+        s_allPieces.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        if (s_ghostLayer == 0)
+        {
+            s_ghostLayer = LayerMask.NameToLayer("ghost");
+        }
+    }
+
+    public void OnDestroy()
+    {
+        s_allPieces.Remove(this);
+    }
+
+    // A piece being placed is drawn as a ghost: on the ghost layer, not yet built.
+    public void SetGhost(bool ghost)
+    {
+        gameObject.layer = ghost ? s_ghostLayer : LayerMask.NameToLayer("piece");
+    }
+}
