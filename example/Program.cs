@@ -31,7 +31,7 @@ namespace Example
             Host.Start(Directory.GetCurrentDirectory(), assemblies);
             Host.CreateGame();
             Host.RunFrames(frames);
-            Console.WriteLine($"Ran {frames} frames.");
+            System.Console.WriteLine($"Ran {frames} frames.");
             return 0;
         }
     }

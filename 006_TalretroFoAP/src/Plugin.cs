@@ -11,7 +11,7 @@ namespace Talretro.FoAP
     [BepInPlugin(GUID, NAME, VERSION)]
     [BepInDependency(Jotunn.Main.ModGuid)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
-    [SynchronizationMode(AdminOnlyStrictness.Enforced)]
+    [SynchronizationMode(AdminOnlyStrictness.Always)]
     public class Plugin : BaseUnityPlugin
     {
         public const string GUID = "talretro.forgeofactualpotential";
