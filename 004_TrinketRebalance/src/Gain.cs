@@ -17,7 +17,7 @@ namespace TrinketRebalance
             public string Method;
             public Type[] Args;
             /// <summary>
-            /// A method with more calls than entries has its extra calls tagged Src.None, so the
+            /// A method with more calls than entries has its extra calls tagged Src.Unknown, so the
             /// count check in SiteTranspiler fails.
             /// </summary>
             public Src[] Sources;     // one per AddAdrenaline call, in source order
@@ -147,7 +147,7 @@ namespace TrinketRebalance
                     && typeof(Character).IsAssignableFrom(m.DeclaringType))
                 {
                     // Sources are matched to calls purely by their order in the IL.
-                    var src = n < site.Sources.Length ? site.Sources[n] : Src.None;
+                    var src = n < site.Sources.Length ? site.Sources[n] : Src.Unknown;
                     n++;
                     // Helper(Character t, float v, ctx, src)
                     var target = new CodeInstruction(
@@ -240,12 +240,12 @@ namespace TrinketRebalance
                 {
                     case Src.AttackUse:
                         v *= Cfg.StaffUseMultiplier.Value;
-                        act = IsMagic(Weapon(ctx as Attack)) ? Act.Magic : Act.None;
+                        act = IsMagic(Weapon(ctx as Attack)) ? Act.StaffAttack : Act.None;
                         break;
                     case Src.AreaHit:
                     case Src.MeleeHit:
                         v *= Cfg.MeleeHit.Value / 1f;
-                        act = IsMagic(Weapon(ctx as Attack)) ? Act.Magic : Act.Melee;
+                        act = IsMagic(Weapon(ctx as Attack)) ? Act.StaffAttack : Act.MeleeHit;
                         break;
                     case Src.MeleeMiss:
                         // Only a negative miss penalty is dropped, and only once the trinket level
@@ -254,7 +254,7 @@ namespace TrinketRebalance
                         break;
                     case Src.ProjectileHit:
                         v *= Cfg.ProjectileHitMultiplier.Value;
-                        act = IsMagic((ctx as Projectile) != null ? ProjectileWeapon((Projectile)ctx) : null) ? Act.Magic : Act.Ranged;
+                        act = IsMagic((ctx as Projectile) != null ? ProjectileWeapon((Projectile)ctx) : null) ? Act.StaffAttack : Act.ProjectileHit;
                         break;
                     case Src.Block:
                         // A Block value of 2 leaves v as it was; Parry at 5 does the same below.

@@ -1,5 +1,5 @@
 // Stand-in for Unity's renderers (Renderer and the kinds 003 tells apart), Material, ParticleSystem
-// and Light: they hold their values and draw nothing.
+// and Light (its range is in P002): they hold their values and draw nothing.
 using System;
 using UnityEngine.Rendering;
 
@@ -59,9 +59,14 @@ namespace UnityEngine
 
     public partial class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public float intensity { get; set; } = 1f;
-        public LightShadows shadows { get; set; } = LightShadows.None;
-        public Color color { get; set; } = Color.white;
+        [SerializeField] private LightType m_Type = LightType.Point;
+        [SerializeField] private float m_Intensity = 1f;
+        [SerializeField] private LightShadows m_Shadows = LightShadows.None;
+        [SerializeField] private Color m_Color = Color.white;
+
+        public LightType type { get => m_Type; set => m_Type = value; }
+        public float intensity { get => m_Intensity; set => m_Intensity = value; }
+        public LightShadows shadows { get => m_Shadows; set => m_Shadows = value; }
+        public Color color { get => m_Color; set => m_Color = value; }
     }
 }
