@@ -12,7 +12,7 @@ public partial class Character : MonoBehaviour
 
     public string m_name = "";
     public float m_health = 10f;
-    protected ZNetView m_nview;
+    public ZNetView m_nview;
     protected SEMan m_seman;
     protected bool m_dead;
 

@@ -162,7 +162,7 @@ public partial class ZDOMan
     }
 }
 
-public static partial class ZoneSystem
+public partial class ZoneSystem : MonoBehaviour
 {
     public const float c_ZoneSize = 64f;
 
@@ -224,7 +224,7 @@ public partial class ZNetView : MonoBehaviour
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 
-    private void OnDestroy()
+    public void OnDestroy()
     {
         if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
     }
@@ -272,7 +272,7 @@ public partial class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-    private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+    public readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     public void Awake()
     {

@@ -51,6 +51,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
+            if (typeof(Transform).IsAssignableFrom(componentType)) return ReplaceTransform(componentType);
             var c = (Component)CreateLike(componentType);
             c.m_gameObject = this;
             m_components.Add(c);

@@ -107,7 +107,7 @@ namespace UnityEngine
             root.name = srcGo.name + "(Clone)";
             foreach (var (src, dst) in pairs)
             {
-                if (src is Transform) continue;
+                if (src.GetType() == typeof(Transform)) continue;
                 CopySerialized(src, dst, map);
             }
             Transform t = root.transform;
@@ -126,6 +126,7 @@ namespace UnityEngine
         private static GameObject CloneHierarchy(GameObject src, Dictionary<object, object> map, List<(Component, Component)> pairs)
         {
             var go = new GameObject(src.name, true) { layer = src.layer, tag = src.tag };
+            if (src.transform.GetType() != typeof(Transform)) go.ReplaceTransform(src.transform.GetType());
             go.m_activeSelf = src.m_activeSelf;
             map[src] = go;
             Transform st = src.transform, dt = go.transform;

@@ -30,4 +30,44 @@ public partial class ZDOMan
             else if (ring <= far && distantSectorObjects != null && zdo.Distant) distantSectorObjects.Add(zdo);
         }
     }
+
+    /// <summary>
+    /// The game's rule: a persistent ZDO of this client that left its active area is released;
+    /// one with no owner, or whose owner is out of range, inside this client's area is taken.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
+    {
+        Vector2s zone = ZoneSystem.GetZone(refPosition);
+        SimulationDistance distance = ZNet.instance.GetSyncedSimulationDistance();
+        m_tempNearObjects.Clear();
+        FindSectorObjects(zone, distance, m_tempNearObjects, null);
+        foreach (ZDO zdo in m_tempNearObjects)
+        {
+            if (!zdo.Persistent) continue;
+            if (zdo.GetOwner() == uid)
+            {
+                if (!ZNetScene.InActiveArea(zdo.GetPosition(), refPosition, distance)) zdo.SetOwner(0L);
+            }
+            else if ((!zdo.HasOwner() || !IsInPeerActiveArea(zdo.GetPosition(), zdo.GetOwner(), distance))
+                     && ZNetScene.InActiveArea(zdo.GetPosition(), refPosition, distance))
+            {
+                zdo.SetOwner(uid);
+            }
+        }
+    }
+
+    private bool IsInPeerActiveArea(Vector3 point, long uid, SimulationDistance distance)
+    {
+        if (uid == GetSessionID()) return ZNetScene.InActiveArea(point, ZNet.instance.GetReferencePosition(), distance);
+        ZNetPeer peer = ZNet.instance.GetPeer(uid);
+        return peer != null && ZNetScene.InActiveArea(point, peer.GetRefPos(), distance);
+    }
+}
+
+public static partial class Utils
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static float ChebyshevDistance(Vector3 a, Vector3 b)
+        => Mathf.Max(Mathf.Abs(a.x - b.x), Mathf.Abs(a.y - b.y), Mathf.Abs(a.z - b.z));
 }

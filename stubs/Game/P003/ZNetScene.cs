@@ -75,4 +75,20 @@ public partial class ZNetScene : MonoBehaviour
             if (GetPrefab(zdo.GetPrefab()) != null && !m_instances.ContainsKey(zdo)) return false;
         return true;
     }
+
+    /// <summary>
+    /// Inside the area a client at refPoint simulates: a square around its zone's centre, 1 zone
+    /// wide each way at near distance 1 and 1.5 otherwise, cut to a circle at near distance 2.
+    /// </summary>
+    public static bool InActiveArea(Vector3 point, Vector3 refPoint, SimulationDistance distance)
+    {
+        float zoneSize = ZoneSystem.instance.m_zoneSize;
+        Vector3 centre = ZoneSystem.GetZonePos(ZoneSystem.GetZone(refPoint));
+        point.y = 0f;
+        float half = (distance.NearSimulationDistance == 1 ? 1f : 1.5f) * zoneSize;
+        if (Utils.ChebyshevDistance(centre, point) > half) return false;
+        if (distance.NearSimulationDistance != 2 || distance.IsClassic) return true;
+        float radius = zoneSize * 1.75f;
+        return (centre - point).sqrMagnitude < radius * radius;
+    }
 }

@@ -41,3 +41,22 @@ public partial class SimulationDistance
     public int FarSimulationDistance { get; }
     public bool IsClassic { get; }
 }
+
+public partial class ZoneSystem : MonoBehaviour
+{
+    private static ZoneSystem s_instance;
+    public static ZoneSystem instance => s_instance;
+
+    public float m_zoneSize = c_ZoneSize;
+
+    private void Awake() => s_instance = this;
+
+    private void OnDestroy()
+    {
+        if (s_instance == this) s_instance = null;
+    }
+
+    public void Update() { }
+
+    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
+}
