@@ -395,8 +395,6 @@ namespace BepInEx.Configuration
         }
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersMatch();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersMatch();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersMatch();
 
         public string Serialize() => MainKey == KeyCode.None ? "" : string.Join(" + ", m_allKeys.Select(k => k.ToString()));
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", m_allKeys.Select(k => k.ToString()));

@@ -104,9 +104,6 @@ namespace BepInEx
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-        public static string BepInExConfigPath => Path.Combine(BepInExRootPath, "config", "BepInEx.cfg");
-        public static string ExecutablePath => Path.Combine(GameRootPath, "valheim");
 
         /// <summary>The host's working folder, under which BepInEx/ lives.</summary>
         public static void SetRoot(string gameRoot)

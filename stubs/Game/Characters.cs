@@ -121,9 +121,7 @@ public partial class Player : Humanoid
     public Skills GetSkills() => m_skills;
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
     public string GetPlayerName() => m_playerName;
-    public void SetPlayerName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; }
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -145,7 +143,6 @@ public partial class Skills : MonoBehaviour
     {
         public SkillType m_type;
         public float m_level;
-        public float m_accumulator;
     }
 
     private readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
@@ -163,7 +160,6 @@ public partial class Skills : MonoBehaviour
     public float GetSkillLevel(SkillType skillType) => GetSkill(skillType).m_level;
     public float GetSkillFactor(SkillType skillType) => Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
     public void SetSkillLevel(SkillType skillType, float level) => GetSkill(skillType).m_level = Mathf.Clamp(level, 0f, 100f);
-    public List<Skill> GetSkillList() => m_skillData.Values.ToList();
 }
 
 public partial class Inventory
@@ -190,7 +186,6 @@ public partial class Inventory
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.Where(i => i.m_equipped).ToList();
     public int NrOfItems() => m_inventory.Count;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
@@ -305,7 +300,6 @@ public partial class Inventory
         Changed();
     }
 
-    public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
 
     public void Changed() => m_onChanged?.Invoke();
 }
@@ -339,7 +333,6 @@ public partial class HitData
     public DamageTypes m_damage;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
-    public float m_pushForce;
     public float m_staggerMultiplier = 1f;
     public bool m_blockable;
     public bool m_dodgeable;
@@ -372,7 +365,6 @@ public partial class StatusEffect : ScriptableObject
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl - m_time;
     public virtual string GetTooltipString() => m_tooltip;
     public StatusEffect Clone() => Instantiate(this);
 }
@@ -414,7 +406,6 @@ public partial class GrapplingPoint : MonoBehaviour
     private Character m_character;
 
     public void Activate(Character character) => m_character = character;
-    public Character GetCharacter() => m_character;
 }
 
 public partial class MessageHud : MonoBehaviour
@@ -436,7 +427,6 @@ public partial class MessageHud : MonoBehaviour
         m_shown.Add((type, amount > 1 ? text + " x" + amount : text));
     }
 
-    public void MessageAll(MessageType type, string text) => ShowMessage(type, text);
 }
 
 public partial class Localization
@@ -459,7 +449,6 @@ public partial class Localization
         return s;
     }
 
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
 }
 
 public partial class Heightmap : MonoBehaviour

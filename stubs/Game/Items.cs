@@ -53,8 +53,6 @@ public partial class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i != null && i.name.GetStableHashCode() == hash);
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-        => m_recipes.FirstOrDefault(r => r != null && r.m_item != null && item?.m_shared != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s != null && s.NameHash() == nameHash);
 }
@@ -64,13 +62,9 @@ public partial class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
-    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
 }
 
 public partial class CraftingStation : MonoBehaviour
@@ -92,7 +86,6 @@ public partial class Piece : StaticTarget
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
         public bool m_upgraderResource;
@@ -111,16 +104,13 @@ public partial class Attack
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
 
     public AttackType m_attackType;
-    public string m_attackAnimation = "";
     public float m_attackStamina = 20f;
     public float m_attackEitr;
-    public float m_attackHealth;
     public float m_attackRange = 1.5f;
     public bool m_requiresReload;
     public float m_reloadTime = 2f;
     public float m_reloadStaminaDrain;
     public float m_reloadEitrDrain;
-    public float m_drawDurationMin;
     public float m_drawStaminaDrain;
     public float m_projectileVel = 10f;
     public GameObject m_attackProjectile;
@@ -159,25 +149,16 @@ public partial class ItemDrop : MonoBehaviour
         public partial class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public string m_description = "";
             public int m_maxStackSize = 1;
             public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public float m_scaleByQuality;
             public float m_weight = 1f;
             public int m_value;
-            public bool m_teleportable = true;
-            public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
             public bool m_useDurability;
-            public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain = 1f;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public bool m_canBeReparied = true;
             public float m_armor;
             public float m_armorPerLevel = 1f;
             public float m_blockPower = 10f;
@@ -192,9 +173,6 @@ public partial class ItemDrop : MonoBehaviour
             public string m_setName = "";
             public int m_setSize;
             public float m_food;
-            public float m_foodStamina;
-            public float m_foodEitr;
-            public float m_foodBurnTime;
         }
 
         public ItemData Clone()

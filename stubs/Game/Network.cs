@@ -191,15 +191,12 @@ public partial class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public long GetUID() => ZDOMan.GetSessionID();
 }
 
 public partial class ZNetView : MonoBehaviour
 {
     public bool m_persistent;
-    public bool m_distant;
-    public bool m_syncInitialScale;
 
     /// <summary>Set by ZNetScene while it creates an object for an existing ZDO.</summary>
     public static ZDO m_initZDO;
@@ -233,19 +230,13 @@ public partial class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership()
-    {
-        if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
     public void ResetZDO() => m_zdo = null;
-    public void SetLocalScale(Vector3 scale) => transform.localScale = scale;
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Sends an RPC to the object's owner (here: this process).</summary>
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(ZNet.instance != null ? ZNet.instance.GetUID() : 0L, method, parameters);
@@ -372,20 +363,13 @@ public partial class ZPackage
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public byte ReadByte() => m_reader.ReadByte();
     public string ReadString() => m_reader.ReadString();
-    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray()
     {
@@ -393,10 +377,7 @@ public partial class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Clear()
     {

@@ -17,16 +17,10 @@ using Jotunn.Utils;
 public sealed partial class ConfigurationManagerAttributes
 {
     public bool? IsAdminOnly;
-    public bool? ShowRangeAsPercent;
-    public bool? Browsable;
-    public bool? ReadOnly;
-    public bool? IsAdvanced;
     public int? Order;
     public string Category;
-    public string DispName;
     public string Description;
     public object DefaultValue;
-    public Action<ConfigEntryBase> CustomDrawer;
 }
 
 namespace Jotunn

@@ -12,12 +12,9 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
         public static float timeScale { get; set; } = 1f;
         public static float realtimeSinceStartup => unscaledTime;
-        public static double timeAsDouble => time;
         public static int frameCount { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
         internal static void Advance(float dt)
@@ -34,7 +31,6 @@ namespace UnityEngine
     {
         private static System.Random s_rng = new System.Random(12345);
 
-        public static void InitState(int seed) => s_rng = new System.Random(seed);
         public static float value => (float)s_rng.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_rng.NextDouble() * (maxInclusive - minInclusive);
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_rng.Next(minInclusive, maxExclusive);
@@ -60,7 +56,6 @@ namespace UnityEngine
                 }
             }
         }
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
@@ -85,9 +80,6 @@ namespace UnityEngine
         public static void LogError(object message) => Write(message, LogType.Error);
         public static void LogError(object message, Object context) => Write(message, LogType.Error);
         public static void LogException(Exception exception) => Write(exception, LogType.Exception);
-        public static void LogFormat(string format, params object[] args) => Write(string.Format(format, args), LogType.Log);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
@@ -96,17 +88,9 @@ namespace UnityEngine
     {
         public static bool isBatchMode { get; set; }
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused { get; set; } = true;
         public static string version { get; set; } = "0.0.0";
-        public static string unityVersion => "2022.3.0f1";
-        public static string productName { get; set; } = "Game";
         public static int targetFrameRate { get; set; } = -1;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string dataPath => AppDomain.CurrentDomain.BaseDirectory;
-        public static string persistentDataPath => System.IO.Directory.GetCurrentDirectory();
-        public static void Quit() { }
-        public static void OpenURL(string url) { }
     }
 
     public static partial class Input
@@ -133,14 +117,7 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool GetKey(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKey(k);
         public static bool GetKeyDown(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKeyDown(k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
-        public static float GetAxis(string axisName) => 0f;
     }
 
     public enum KeyCode
