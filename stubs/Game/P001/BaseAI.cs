@@ -118,10 +118,6 @@ public partial class BaseAI : MonoBehaviour
         return m_alerted;
     }
 
-    public void SetAlerted(bool alert)
-    {
-        m_alerted = alert;
-    }
 
     public TimeSpan GetTimeSinceSpawned()
     {

@@ -44,10 +44,6 @@ public partial class EffectList
         return made.ToArray();
     }
 
-    public bool HasEffects()
-    {
-        return m_effectPrefabs.Length > 0;
-    }
 }
 
 public partial class ZSyncAnimation : MonoBehaviour

@@ -9,7 +9,6 @@ public partial class ItemDrop : MonoBehaviour
 {
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
-    public bool m_autoPickup = true;
     private ZNetView m_nview;
 
     public static List<ItemDrop> GetInstances()

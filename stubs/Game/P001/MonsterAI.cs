@@ -28,10 +28,6 @@ public partial class MonsterAI : BaseAI
         m_follow = go;
     }
 
-    public GameObject GetFollowTarget()
-    {
-        return m_follow;
-    }
 
     protected override void UpdateAI(float dt)
     {

@@ -18,15 +18,7 @@ public partial class ZNet : MonoBehaviour
         return new DateTime((long)(m_netTime * 10000000.0));
     }
 
-    public double GetTimeSeconds()
-    {
-        return m_netTime;
-    }
 
-    public void SetNetTime(double time)
-    {
-        m_netTime = time;
-    }
 }
 
 public static partial class ZDOVars
@@ -38,7 +30,6 @@ public static partial class ZDOVars
     public static readonly int s_growStart = "GrowStart".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();

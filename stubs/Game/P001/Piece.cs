@@ -10,10 +10,6 @@ public partial class Piece : StaticTarget
 
     private ZNetView m_nview;
 
-    public static List<Piece> GetAllPieces()
-    {
-        return s_allPieces;
-    }
 
     private void Awake()
     {
@@ -31,8 +27,4 @@ public partial class Piece : StaticTarget
     }
 
     // A piece being placed is drawn as a ghost: on the ghost layer, not yet built.
-    public void SetGhost(bool ghost)
-    {
-        gameObject.layer = ghost ? s_ghostLayer : LayerMask.NameToLayer("piece");
-    }
 }

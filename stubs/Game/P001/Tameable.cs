@@ -5,7 +5,6 @@ using UnityEngine;
 public partial class Tameable : MonoBehaviour
 {
     public float m_fedDuration = 30f;
-    public float m_tamingTime = 1800f;
 
     private ZNetView m_nview;
     private Character m_character;

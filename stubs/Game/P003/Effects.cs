@@ -9,8 +9,6 @@ using UnityEngine;
 public partial class ZSFX : MonoBehaviour
 {
     public AudioSource m_audioSource;
-    public float m_minPitch = 1f;
-    public float m_maxPitch = 1f;
     private float m_time;
 
     private void Awake()

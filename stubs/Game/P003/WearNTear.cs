@@ -70,7 +70,6 @@ public partial class WearNTear : MonoBehaviour
 
     public bool HaveSupport() => m_support >= m_minSupport;
 
-    public float GetSupport() => m_support;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ApplyDamage(float damage)

@@ -30,7 +30,6 @@ public partial class ZNet : MonoBehaviour
     /// <summary>The local player's position, or the last position set when there is none.</summary>
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : m_referencePosition;
 
-    public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
 
     public List<ZNetPeer> GetPeers() => m_peers;
 
@@ -39,5 +38,4 @@ public partial class ZNet : MonoBehaviour
     /// <summary>A client connects (the host or a test stands in for the socket).</summary>
     public void AddPeer(ZNetPeer peer) => m_peers.Add(peer);
 
-    public void Disconnect(ZNetPeer peer) => m_peers.Remove(peer);
 }

@@ -18,7 +18,6 @@ public partial class Character : MonoBehaviour
 
     public bool IsSwimming() => InWater();
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
-    public bool IsStaggering() => m_staggered;
 
     public void Heal(float hp) => SetHealth(Mathf.Min(GetMaxHealth(), GetHealth() + hp));
     public virtual void UseStamina(float stamina) { }
@@ -94,7 +93,6 @@ public partial class Humanoid : Character
     private float m_blockStart;
     private readonly HashSet<int> m_equipmentStatusEffects = new HashSet<int>();
 
-    public ItemDrop.ItemData GetTrinket() => m_trinketItem;
 
     public void StartBlocking()
     {
@@ -325,8 +323,6 @@ public partial class Player : Humanoid
     }
 
     public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
-    public float GetEitr() => m_eitr;
     public override void UseStamina(float stamina) => m_stamina = Mathf.Clamp(m_stamina - stamina, 0f, m_maxStamina);
     public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
     public void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);

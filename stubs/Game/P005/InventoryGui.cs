@@ -14,7 +14,6 @@ public partial class InventoryGui : MonoBehaviour
     public TMP_Text m_armor;
     public TMP_Text m_weight;
     public InventoryGrid m_playerGrid;
-    public InventoryGrid m_containerGrid;
     public Button m_stackAllButton;
 
     private ItemDrop.ItemData m_dragItem;

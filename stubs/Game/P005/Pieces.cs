@@ -8,7 +8,6 @@ public partial class Piece : StaticTarget
     private long m_creator;
 
     public long GetCreator() => m_creator;
-    public void SetCreator(long uid) => m_creator = uid;
 }
 
 public partial class PrivateArea : MonoBehaviour

@@ -80,7 +80,6 @@ public partial class MonsterAI : BaseAI
     private bool m_eventCreature;
 
     public bool IsEventCreature() => m_eventCreature;
-    public void SetEventCreature(bool eventCreature) => m_eventCreature = eventCreature;
 }
 
 /// <summary>A running world event: its name and the area it covers.</summary>

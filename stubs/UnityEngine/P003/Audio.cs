@@ -7,7 +7,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         /// <summary>Beyond this distance from the listener the sound is not heard.</summary>
         public float maxDistance { get; set; } = 500f;
-        public float minDistance { get; set; } = 1f;
         public bool loop { get; set; }
         public bool isPlaying { get; private set; }
 

@@ -41,7 +41,6 @@ namespace UnityEngine
         public Vector3 normal { get => m_normal; set => m_normal = value; }
         public float distance { get => m_distance; set => m_distance = value; }
         public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_normal, point) + m_distance;
-        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
     }
 
     public static partial class GeometryUtility

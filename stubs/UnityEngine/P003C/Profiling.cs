@@ -131,7 +131,6 @@ namespace Unity.Profiling
         public bool IsRunning => Valid && m_state.Running;
         public ProfilerMarkerDataUnit UnitType => m_counter?.Unit ?? ProfilerMarkerDataUnit.Undefined;
         public long LastValue => IsRunning ? m_counter.Read() : 0L;
-        public long CurrentValue => LastValue;
 
         public void Start() { if (Valid) m_state.Running = true; }
         public void Stop() { if (Valid) m_state.Running = false; }

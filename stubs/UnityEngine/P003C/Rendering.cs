@@ -19,7 +19,6 @@ namespace UnityEngine
         private Bounds? m_bounds;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
         public Material[] sharedMaterials { get => m_Materials; set => m_Materials = value ?? Array.Empty<Material>(); }
         public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
 
@@ -43,7 +42,6 @@ namespace UnityEngine
         [SerializeField] private bool m_playing;
 
         public bool isPlaying => m_playing;
-        public bool isStopped => !m_playing;
         /// <summary>Live particles (the stand-in simulates none, so what was emitted stays).</summary>
         public int particleCount { get; private set; }
 

@@ -4,12 +4,9 @@ namespace UnityEngine.SceneManagement
     public partial struct Scene
     {
         public string name => "main";
-        public bool isLoaded => true;
     }
 
     public static partial class SceneManager
     {
-        public static int sceneCount => 1;
-        public static Scene GetActiveScene() => new Scene();
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine.EventSystems
 {
     public partial class UIBehaviour : MonoBehaviour
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 }
 
@@ -47,7 +46,6 @@ namespace UnityEngine.UI
         [SerializeField] private bool m_Interactable = true;
 
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
-        public virtual bool IsInteractable() => m_Interactable;
     }
 
     public partial class Button : Selectable

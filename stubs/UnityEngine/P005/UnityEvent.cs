@@ -24,8 +24,6 @@ namespace UnityEngine.Events
         [SerializeField] private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
 
         public int GetPersistentEventCount() => m_PersistentCalls.Count;
-        public Object GetPersistentTarget(int index) => m_PersistentCalls[index].m_Target;
-        public string GetPersistentMethodName(int index) => m_PersistentCalls[index].m_MethodName;
 
         public void SetPersistentListenerState(int index, UnityEventCallState state)
         {
@@ -60,7 +58,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> m_calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
         // Removes the runtime listeners only; persistent ones stay, as in Unity.
         public void RemoveAllListeners() => m_calls.Clear();
 
