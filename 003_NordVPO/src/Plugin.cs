@@ -1,11 +1,8 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
 using NordVPO.Patches;
 using NordVPO.Profiling;
-
-[assembly: InternalsVisibleTo("003_NordVPO.Tests")]
 
 namespace NordVPO;
 

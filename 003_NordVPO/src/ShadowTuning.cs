@@ -75,20 +75,20 @@ public sealed class ShadowTuning : MonoBehaviour
         // Switching a setting back to 0 = hand that one back to the game (restore the value from before).
         if (_haveOriginal)
         {
-            // Restores only if the current value still equals what this class last saw or set. If
-            // something else changed it meanwhile, that value is kept.
-            if (wanted  <= 0f && Mathf.Approximately(QualitySettings.shadowDistance, _lastSetDistance))
+            // Restores only if the current value still equals what this class set. If something
+            // else changed it meanwhile, or this class did not set it, that value is kept.
+            if (wanted  <= 0f && _lastSetDistance > 0f && Mathf.Approximately(QualitySettings.shadowDistance, _lastSetDistance))
                 QualitySettings.shadowDistance = _origDistance;
-            if (wantedC <= 0  && QualitySettings.shadowCascades == _lastSetCascades)
+            if (wantedC <= 0  && _lastSetCascades > 0 && QualitySettings.shadowCascades == _lastSetCascades)
                 QualitySettings.shadowCascades = _origCascades;
             // With both settings back at 0, the next non-zero setting captures fresh originals.
             if (wanted <= 0f && wantedC <= 0)
                 _haveOriginal = false;
         }
 
-        // Records the value in force after this pass. If the distance was set to 80, this is 80.
-        // When it is later switched to 0 and the game still shows 80, the original comes back.
-        _lastSetDistance = wanted  > 0f ? wanted  : QualitySettings.shadowDistance;
-        _lastSetCascades = wantedC > 0  ? wantedC : QualitySettings.shadowCascades;
+        // Records the value this class set in this pass (0 = none). If the distance was set to 80,
+        // this is 80. When it is later switched to 0 and the game still shows 80, the original comes back.
+        _lastSetDistance = wanted  > 0f ? wanted  : 0f;
+        _lastSetCascades = wantedC > 0  ? wantedC : 0;
     }
 }

@@ -148,8 +148,8 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (Equals(m_value, value)) return;
                 m_value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 OnSettingChanged(this);
+                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -272,8 +272,8 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
             if (SaveOnConfigSet && !m_reloading) Save();
+            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
         }
 
         // ---- IDictionary ----

@@ -40,6 +40,7 @@ public class CompatTests
 
         fast.Value = true;
         Assert.False(fast.Value);
+        Assert.Contains("FastFloaters = true", File.ReadAllText(fast.ConfigFile.ConfigFilePath));
         Assert.True(TestHost.Logged("FastFloaters was switched on; turning it off again"));
     }
 

@@ -61,6 +61,13 @@ public class ComponentsTests
         TestHost.Frames(6, 0.1f);
         Assert.Equal(distance, QualitySettings.shadowDistance);
         Assert.Equal(cascades, QualitySettings.shadowCascades);
+
+        // A setting left at 0 is the game's: a change the game makes to it stays.
+        Nord.Entry<float>("8 - Shadows", "Shadow distance (m)").Value = 90f;
+        TestHost.Frames(6, 0.1f);
+        QualitySettings.shadowCascades = 2;
+        TestHost.Frames(15, 0.1f);
+        Assert.Equal(2, QualitySettings.shadowCascades);
     }
 
     [Fact]

@@ -22,6 +22,8 @@ public class FeatureTests
     {
         Player player = Nord.LocalPlayer(Vector3.zero);
         ZDO[] rocks = RocksAlongX(30);
+        // Objects the game has no prefab for stay missing and do not use up the budget.
+        for (int i = 0; i < 2; i++) ZDOMan.instance.CreateNewZDO(new Vector3(0f, 0f, 0.5f), "NoSuchPrefab".GetStableHashCode());
         TestHost.Frames(1);
         Assert.All(rocks.Take(20), z => Assert.True(ZNetScene.instance.HaveInstance(z)));
         Assert.All(rocks.Skip(20), z => Assert.False(ZNetScene.instance.HaveInstance(z)));
@@ -178,6 +180,12 @@ public class FeatureTests
             go.AddComponent<Light>().intensity = 2f;
             return go.AddComponent<LightFlicker>();
         }).ToArray();
+        // The game does not update a disabled flicker, and neither does the batch.
+        LightFlicker off = lights[2];
+        off.enabled = false;
+        TestHost.Frames(1);
+        Assert.Equal(2f, off.m_light.intensity);
+        off.enabled = true;
         TestHost.Frames(1);
         float[] batched = lights.Select(l => l.m_light.intensity).ToArray();
         Vector3[] moved = lights.Select(l => l.transform.localPosition).ToArray();

@@ -106,7 +106,7 @@ public class ProfilerTests
         ZNetScene.instance.AddPrefab(Nord.Prefab("Rock", typeof(ZNetView)));
         for (int i = 0; i < 3; i++) ZDOMan.instance.CreateNewZDO(new Vector3(i, 0f, 5f), "Rock".GetStableHashCode());
         WearNTear broken = Nord.At<WearNTear>(new Vector3(0f, 3f, 0f), "wood_wall");
-        WearNTear removed = Nord.At<WearNTear>(new Vector3(2f, 3f, 0f), "wood_wall");
+        WearNTear removed = Nord.At<ZNetView>(new Vector3(2f, 3f, 0f), "wood_wall").gameObject.AddComponent<WearNTear>();
         string report = Run(() =>
         {
             broken.ApplyDamage(1000f);
@@ -115,6 +115,6 @@ public class ProfilerTests
             player.transform.position = new Vector3(3000f, 0f, 0f);
         });
         Assert.Contains("building pieces: broken by damage or collapse 1, removed with the hammer 1; objects that left the world " +
-                        "(those two plus pieces that were only unloaded far away) 3 in 1 frames, most in one frame 3; Rock", report);
+                        "(those two plus pieces that were only unloaded far away) 5 in 2 frames, most in one frame 3; Rock x3, wood_wall x2", report);
     }
 }

@@ -20,7 +20,7 @@ public static class VPOLightFlicker
         _frame = Time.frameCount;
         foreach (LightFlicker flicker in LightFlicker.Instances)
         {
-            if (flicker == null || flicker.m_light == null) continue;
+            if (flicker == null || flicker.m_light == null || !flicker.isActiveAndEnabled) continue;
             float t = time * flicker.m_flickerSpeed + flicker.m_offset;
             float noise = Mathf.Sin(t) * Mathf.Sin(t * 0.56436f) * Mathf.Cos(t * 0.758348f);
             flicker.m_light.intensity = flicker.m_baseIntensity * (1f + noise * flicker.m_flickerIntensity);

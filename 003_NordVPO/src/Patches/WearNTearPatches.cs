@@ -69,7 +69,11 @@ public static class WearNTearPatches
     // Destroy runs for a piece that broke and, inside RPC_Remove, for one a player removed.
     [HarmonyPatch(typeof(WearNTear), nameof(WearNTear.Destroy))]
     [HarmonyPrefix]
-    private static void Destroy_Prefix() => FrameProfiler.NoteBroken(_removing);
+    private static void Destroy_Prefix(WearNTear __instance)
+    {
+        FrameProfiler.NoteBroken(_removing);
+        FrameProfiler.NoteDestroyed(Utils.GetPrefabName(__instance.gameObject));
+    }
 
     // Drops the cached support of the pieces near this one (not of the piece itself).
     private static void Invalidate(WearNTear piece)

@@ -29,6 +29,7 @@ public partial class WearNTear : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null) m_nview.Register<bool>("RPC_Remove", RPC_Remove);
         m_support = m_maxSupport;
         s_allInstances.Add(this);
     }

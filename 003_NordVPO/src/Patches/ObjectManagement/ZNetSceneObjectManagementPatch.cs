@@ -75,9 +75,10 @@ public static class ZNetSceneObjectManagementPatch
             if (!scene.m_instances.ContainsKey(zdo)) Missing.Add(zdo);
         if (Missing.Count == 0) return;
         Missing.Sort((a, b) => (a.GetPosition() - refPos).sqrMagnitude.CompareTo((b.GetPosition() - refPos).sqrMagnitude));
-        int count = Mathf.Min(budget, Missing.Count);
-        for (int i = 0; i < count; i++)
-            scene.CreateObject(Missing[i]);
+        // Only objects actually created count against the budget: a ZDO without a prefab stays missing.
+        int created = 0;
+        for (int i = 0; i < Missing.Count && created < budget; i++)
+            if (scene.CreateObject(Missing[i]) != null) created++;
     }
 
     private static void RemoveLeaving(ZNetScene scene)
