@@ -93,6 +93,9 @@ public class HenTests : Farm
         Assert.Equal(2f, egg.GetComponent<EggGrow>().m_growTime);
         TestHost.Frames(10, 0.5f);
         Assert.Single(Live("Chicken(Clone)"));
+        // The hatched egg is gone for good: it does not come back to hatch again.
+        TestHost.Frames(30, 0.5f);
+        Assert.Single(Live("Chicken(Clone)"));
     }
 
     [Fact]

@@ -64,6 +64,9 @@ public class StrawTests : Farm
         Assert.False(onStraw);
         Assert.True(offStraw);
         Assert.Single(Live("Boar(Clone)"));
+        // The grown young is gone for good: it does not come back to grow up again.
+        TestHost.Frames(40, 0.5f);
+        Assert.Single(Live("Boar(Clone)"));
     }
 
     [Fact]

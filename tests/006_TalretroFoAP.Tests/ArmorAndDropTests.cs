@@ -53,18 +53,20 @@ public class ArmorAndDropTests : Smithy
             shared.m_setName = set;
             shared.m_setSize = 3;
             shared.m_setStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
+            shared.m_setStatusEffect.name = set;
         }
+        bool Has(string set) => Player.GetSEMan().HaveStatusEffect(set.GetStableHashCode());
         Wear(4, 4, 4);
-        Assert.True(Player.HaveSetEffect(Player.m_chestItem));
-        Assert.False(Player.HaveSetEffect(Player.m_helmetItem));
+        Assert.True(Has("Bronze"));
+        Assert.False(Has("Troll"));
 
         Cfg.AbOrder.Value = "Head, Chest";
         TestHost.Frames(1);
-        Assert.True(Player.HaveSetEffect(Player.m_helmetItem));
-        Assert.False(Player.HaveSetEffect(Player.m_chestItem));
+        Assert.True(Has("Troll"));
+        Assert.False(Has("Bronze"));
 
         Wear(4, 4, 3);
-        Assert.False(Player.HaveSetEffect(Player.m_helmetItem));
+        Assert.False(Has("Troll"));
     }
 
     // A forest creature that spawns in the Black Forest, and a boss that spawns nowhere.

@@ -43,7 +43,7 @@ public partial class Destructible : MonoBehaviour
         if (m_health <= 0f)
         {
             m_destroyed = true;
-            Destroy(gameObject);
+            ZNetScene.instance.Destroy(gameObject);
         }
     }
 }

@@ -48,7 +48,7 @@ public partial class EggGrow : MonoBehaviour
                 c.SetTamed(m_tamed);
                 c.SetLevel(m_item.m_itemData.m_quality);
             }
-            Destroy(gameObject);
+            ZNetScene.instance.Destroy(gameObject);
         }
     }
 

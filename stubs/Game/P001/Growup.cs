@@ -34,7 +34,7 @@ public partial class Growup : MonoBehaviour
                 grown.SetTamed(me.IsTamed());
                 grown.SetLevel(me.GetLevel());
             }
-            Destroy(gameObject);
+            ZNetScene.instance.Destroy(gameObject);
         }
     }
 }

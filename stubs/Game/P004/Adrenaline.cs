@@ -139,8 +139,8 @@ public partial class Humanoid : Character
         return true;
     }
 
-    /// <summary>Runs the equip effects of the equipped items: new ones start, ones no item gives
-    /// any more end.</summary>
+    /// <summary>Runs the equip effects of the equipped items, and the set effects they have: new ones
+    /// start, ones no item gives any more end.</summary>
     public void UpdateEquipmentStatusEffects()
     {
         var wanted = new Dictionary<int, StatusEffect>();
@@ -148,6 +148,7 @@ public partial class Humanoid : Character
         {
             StatusEffect se = item?.m_shared.m_equipStatusEffect;
             if (se != null) wanted[se.NameHash()] = se;
+            if (HaveSetEffect(item)) wanted[item.m_shared.m_setStatusEffect.NameHash()] = item.m_shared.m_setStatusEffect;
         }
         foreach (int hash in new List<int>(m_equipmentStatusEffects))
         {
