@@ -371,7 +371,8 @@ namespace Talretro.FoAP
                 }
 
                 // The count only includes real changes, so a second Apply with the same config
-                // reports 0 swaps.
+                // reports 0 swaps. With the master switch off the original idol goes back.
+                if (!Cfg.Enabled.Value) idol = first;
                 if (upgrader.m_resItem != idol) { upgrader.m_resItem = idol; idolChanged++; }
                 Plan.Items[prefab] = p;
                 gated++;

@@ -68,6 +68,13 @@ public class ForgeTests : Smithy
         Assert.Equal("Upgrader2Armor", Recipe("HelmetIron").m_resources[1].m_resItem.name);
         Assert.True(TestHost.Logged("HelmetIron: ItemOverrides idol 'NoSuchIdol' not found, keeping Upgrader2Armor"));
         Assert.True(TestHost.Logged("Power plan applied to 6 Forge items (1 idol swaps)"));
+
+        Cfg.Enabled.Value = false;
+        TestHost.Frames(1);
+        Assert.Equal("Upgrader2Armor", Recipe("ArmorIronChest").m_resources[1].m_resItem.name);
+        Cfg.Enabled.Value = true;
+        TestHost.Frames(1);
+        Assert.Equal("Upgrader5Armor", Recipe("ArmorIronChest").m_resources[1].m_resItem.name);
     }
 
     [Fact]
