@@ -94,6 +94,7 @@ internal static class Features
         foreach (var f in All)
             foreach (var t in f.Types)
                 byType[t] = f;
+        var seen = new HashSet<Feature>();
 
         foreach (var type in AccessTools.GetTypesFromAssembly(assembly))
         {
@@ -122,7 +123,9 @@ internal static class Features
                     feature.Patched = true; // counts as applied (it is applied, just by VEE)
                     continue;
                 }
-                feature.Patched = true;
+                // Set by a feature's first class only, so a class of it that failed earlier keeps it
+                // not applied.
+                if (seen.Add(feature)) feature.Patched = true;
             }
             else if (!AlwaysOn.Contains(owner))
             {

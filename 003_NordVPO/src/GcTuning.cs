@@ -162,10 +162,12 @@ public sealed class GcTuning : MonoBehaviour
             _heapBefore = Profiler.GetMonoHeapSizeLong();
             _reserveTarget = target;
         }
-        // Two 16 MB chunks per frame spread the cost. 2048 MB takes 64 frames.
+        // Two 16 MB chunks per frame spread the cost. 2048 MB takes 64 frames. If the process
+        // runs out of memory first, the reserve ends with what it holds.
         for (int i = 0; i < 2 && _reserved < _reserveTarget; i++)
         {
-            _chunks.Add(new byte[ChunkMb * (1 << 20)]);
+            try { _chunks.Add(new byte[ChunkMb * (1 << 20)]); }
+            catch (OutOfMemoryException) { _reserveTarget = _reserved; break; }
             _reserved += ChunkMb * (long)(1 << 20);
         }
         if (_reserved < _reserveTarget) return; // keep going over the next frames

@@ -57,7 +57,7 @@ public sealed class ShadowTuning : MonoBehaviour
 
         if (wanted > 0f || wantedC > 0)
         {
-            // The game's values are captured only once, before the first overwrite, so later
+            // The game's values are captured before the first overwrite, so later
             // passes never record a value this class set.
             if (!_haveOriginal)
             {
@@ -66,6 +66,10 @@ public sealed class ShadowTuning : MonoBehaviour
                 _origCascades  = QualitySettings.shadowCascades; // the game's own
             }
 
+            // A setting this class did not hold in the last pass takes its original now, so a
+            // change the game made to it while it was left alone is what comes back later.
+            if (wanted  > 0f && _lastSetDistance <= 0f) _origDistance = QualitySettings.shadowDistance;
+            if (wantedC > 0  && _lastSetCascades <= 0) _origCascades = QualitySettings.shadowCascades;
             if (wanted  > 0f                 && !Mathf.Approximately(QualitySettings.shadowDistance, wanted))
                 QualitySettings.shadowDistance = wanted;
             if (wantedC > 0 && QualitySettings.shadowCascades != wantedC)

@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
+using HarmonyLib;
 using NordVPO;
 using UnityEngine;
 using UnityEngine.Scripting;
@@ -68,6 +69,13 @@ public class ComponentsTests
         QualitySettings.shadowCascades = 2;
         TestHost.Frames(15, 0.1f);
         Assert.Equal(2, QualitySettings.shadowCascades);
+        // Capped and uncapped later, it comes back to the game's value of then.
+        Nord.Entry<int>("8 - Shadows", "Shadow cascades").Value = 1;
+        TestHost.Frames(6, 0.1f);
+        Assert.Equal(1, QualitySettings.shadowCascades);
+        Nord.Entry<int>("8 - Shadows", "Shadow cascades").Value = 0;
+        TestHost.Frames(6, 0.1f);
+        Assert.Equal(2, QualitySettings.shadowCascades);
     }
 
     [Fact]
@@ -84,6 +92,20 @@ public class ComponentsTests
         Assert.True(m.Success);
         Assert.True(int.Parse(m.Groups[2].Value) >= 64);
         Assert.True(GC.CollectionCount(2) > collections);
+
+        // As after a restart, a reserve larger than the process may allocate ends with what it
+        // got and hands it back.
+        Traverse.Create(Nord.Plugin.GetComponent<GcTuning>()).Field("_reserved").SetValue(0L);
+        Traverse.Create(typeof(GcTuning)).Field("_reserveDone").SetValue(false);
+        Gc<int>("Reserve extra memory at start (MB)").Value = 2048;
+        TestHost.ClearLog();
+        TestHost.Frames(70);
+        m = Regex.Match(string.Join("\n", TestHost.Log), @"Reserved (\d+) MB: heap \d+ -> \d+ while held");
+        Assert.True(m.Success);
+        Assert.InRange(int.Parse(m.Groups[1].Value), 64, 1023);
+        Assert.DoesNotContain("last error", GcTuning.Describe());
+        // The heap it leaves committed goes back, for the tests after this one.
+        GC.Collect(GC.MaxGeneration, GCCollectionMode.Aggressive, true, true);
     }
 
     [Fact]
