@@ -257,7 +257,7 @@ namespace TrinketRebalance
                 passive.m_tooltip = spec.CustomTooltip();
             }
             // Scaling trinkets keep their proc definition untouched by previews.
-            if (t.ProcSE != null && !t.IsScaling && !t.Proc.Vanilla)
+            if (t.ProcSE != null && !t.IsScaling && t.Proc != null && !t.Proc.Vanilla)
             {
                 var spec = Effective(t, true, level);
                 spec.ApplyTo(t.ProcSE);

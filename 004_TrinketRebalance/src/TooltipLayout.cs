@@ -45,7 +45,7 @@ namespace TrinketRebalance
             if (growth == null) return stock;
             string maxBar = null;
             // The max line moves from the stock block to the ACTIVE heading as its cost. The regex
-            // also takes its line breaks, so no empty line is left behind.
+            // also takes the line break after it, so no empty line is left behind.
             Match entry = MaxBar.Match(stock);
             if (entry.Success)
             {
@@ -87,9 +87,9 @@ namespace TrinketRebalance
         private static readonly Regex PassiveTitle = new Regex(
             @"<color=orange>[^<\n]*\(passive\)</color>", RegexOptions.Compiled);
 
-        // The "$item_maxadrenaline" line, with its surrounding line breaks.
+        // The "$item_maxadrenaline" line, with the line break after it.
         private static readonly Regex MaxBar = new Regex(
-            @"\n?\$item_maxadrenaline: <color=orange>([^<]*)</color>[ \t]*\n?", RegexOptions.Compiled);
+            @"\$item_maxadrenaline: <color=orange>([^<]*)</color>[ \t]*\n?", RegexOptions.Compiled);
 
         // The effect duration line.
         private static readonly Regex Duration = new Regex(
