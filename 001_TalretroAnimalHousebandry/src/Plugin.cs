@@ -489,9 +489,13 @@ namespace Talretro.AnimalHousebandry
                 KeyValuePair<float, int> b;
                 if (!_base.TryGetValue(id, out b))
                 {
-                    // Same 4096 bound as the Core caches. After a clear, the current field values
-                    // are stored as the new base.
-                    if (_base.Count > 4096) _base.Clear();
+                    // Past 4096 entries, those of animals that no longer exist are dropped. A live
+                    // animal keeps its own, since its fields may hold scaled values.
+                    if (_base.Count > 4096)
+                    {
+                        var live = new HashSet<int>(UnityEngine.Object.FindObjectsOfType<Procreation>().Select(x => x.GetInstanceID()));
+                        foreach (int k in _base.Keys.Where(k => !live.Contains(k)).ToList()) _base.Remove(k);
+                    }
                     _base[id] = b = new KeyValuePair<float, int>(p.m_pregnancyDuration, p.m_requiredLovePoints);
                 }
                 // Off straw, s is 1, which writes the stored originals back.
