@@ -417,12 +417,10 @@ namespace Talretro.AnimalHousebandry
                 KeyValuePair<float, int> baseV;
                 if (!_base.TryGetValue(id, out baseV))
                 {
-                    // Past 4096 entries, those of hens that no longer exist are dropped. A live hen
-                    // keeps hers, since its fields may hold scaled values.
+                    // Past 4096 entries, those of hens that no longer exist are dropped.
                     if (_base.Count > 4096)
                     {
-                        var live = new HashSet<int>(Object.FindObjectsOfType<Procreation>().Select(x => x.GetInstanceID()));
-                        foreach (int k in _base.Keys.Where(k => !live.Contains(k)).ToList()) _base.Remove(k);
+                        Core.DropGone(_base);
                     }
                     baseV = new KeyValuePair<float, int>(p.m_pregnancyDuration, p.m_requiredLovePoints);
                     _base[id] = baseV;

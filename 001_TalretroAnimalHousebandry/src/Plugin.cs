@@ -304,6 +304,16 @@ namespace Talretro.AnimalHousebandry
         }
 
         /// <summary>
+        /// Drops the rate-cache entries of animals that no longer exist. A live animal keeps its
+        /// own, since its fields may hold scaled values.
+        /// </summary>
+        public static void DropGone(Dictionary<int, KeyValuePair<float, int>> rates)
+        {
+            var live = new HashSet<int>(UnityEngine.Object.FindObjectsOfType<Procreation>().Select(x => x.GetInstanceID()));
+            foreach (int k in rates.Keys.Where(k => !live.Contains(k)).ToList()) rates.Remove(k);
+        }
+
+        /// <summary>
         /// Runs on every settings change. The straw registry is rebuilt because StrawNames may now
         /// match a different set of pieces.
         /// </summary>
@@ -489,13 +499,8 @@ namespace Talretro.AnimalHousebandry
                 KeyValuePair<float, int> b;
                 if (!_base.TryGetValue(id, out b))
                 {
-                    // Past 4096 entries, those of animals that no longer exist are dropped. A live
-                    // animal keeps its own, since its fields may hold scaled values.
-                    if (_base.Count > 4096)
-                    {
-                        var live = new HashSet<int>(UnityEngine.Object.FindObjectsOfType<Procreation>().Select(x => x.GetInstanceID()));
-                        foreach (int k in _base.Keys.Where(k => !live.Contains(k)).ToList()) _base.Remove(k);
-                    }
+                    // Past 4096 entries, those of animals that no longer exist are dropped.
+                    if (_base.Count > 4096) Core.DropGone(_base);
                     _base[id] = b = new KeyValuePair<float, int>(p.m_pregnancyDuration, p.m_requiredLovePoints);
                 }
                 // Off straw, s is 1, which writes the stored originals back.
