@@ -1,5 +1,5 @@
 // Stand-in for Unity's renderers (Renderer and the kinds 003 tells apart), Material, ParticleSystem
-// and Light (its range is in P002): they hold their values and draw nothing.
+// and Light (its range is in Light.cs): they hold their values and draw nothing.
 using System;
 using UnityEngine.Rendering;
 
