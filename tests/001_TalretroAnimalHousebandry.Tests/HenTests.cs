@@ -1,4 +1,4 @@
-// J10-J16: hens and their eggs (overflow, laying rate, hatching, walking to straw, texts and
+// Hens and their eggs (overflow, laying rate, hatching, walking to straw, texts and
 // stacks) and the scene-load report.
 using System.Linq;
 using HarmonyLib;

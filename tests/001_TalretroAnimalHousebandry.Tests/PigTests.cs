@@ -1,4 +1,4 @@
-// J4-J9: digging boars and their effects, the boar diet and food search, following wolves, and
+// Digging boars and their effects, the boar diet and food search, following wolves, and
 // tame lox that leave buildings alone; with the forage interval and the nearby-drop cap.
 using System.Linq;
 using HarmonyLib;

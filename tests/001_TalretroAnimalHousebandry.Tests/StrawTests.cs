@@ -1,4 +1,4 @@
-// J1-J3 and J17: the straw registry, breeding and growing up on straw, and the settings.
+// The straw registry, breeding and growing up on straw, and the settings.
 using System.Collections.Generic;
 using Jotunn.Managers;
 using Talretro.AnimalHousebandry;
