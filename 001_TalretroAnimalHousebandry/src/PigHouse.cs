@@ -217,9 +217,9 @@ namespace Talretro.AnimalHousebandry
         private IEnumerator Dig(int stars)
         {
             _digging = true; Active++; Digging.Add(gameObject.GetInstanceID());
-            // natural is set when the dig is cut short. Then there is no reward, the clock is not
+            // interrupted is set when the dig is cut short. Then there is no reward, the clock is not
             // reset, and there is a 30 s hold.
-            bool natural = false;
+            bool interrupted = false;
             try
             {
                 Core.StopMoving.Invoke(_ai);
@@ -232,10 +232,10 @@ namespace Talretro.AnimalHousebandry
                 {
                     yield return new WaitForSeconds(0.25f);
                     done += 0.25f;
-                    if (_ai == null || _ai.IsAlerted()) { natural = true; break; }
+                    if (_ai == null || _ai.IsAlerted()) { interrupted = true; break; }
                     if (!fade && done >= total * 0.4f) { fade = true; Effects(); }
                 }
-                if (!natural)
+                if (!interrupted)
                 {
                     Reward(stars);
                 }
@@ -246,7 +246,7 @@ namespace Talretro.AnimalHousebandry
                 // Only the owner writes the ZDO, as in Tick.
                 if (_nv != null && _nv.IsValid() && _nv.IsOwner())
                 {
-                    if (!natural)
+                    if (!interrupted)
                     {
                         // Restarts the interval and draws a new fraction for the next gap.
                         _nv.GetZDO().Set(KLast, ZNet.instance.GetTime().Ticks);
