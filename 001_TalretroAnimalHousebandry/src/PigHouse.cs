@@ -227,13 +227,13 @@ namespace Talretro.AnimalHousebandry
                 if (an != null) { an.SetTrigger("consume"); }
                 float total = Plugin.DigSeconds.Value;
                 float done = 0f;
-                bool fade = false;
+                bool effectsPlayed = false;
                 while (done < total)
                 {
                     yield return new WaitForSeconds(0.25f);
                     done += 0.25f;
                     if (_ai == null || _ai.IsAlerted()) { interrupted = true; break; }
-                    if (!fade && done >= total * 0.4f) { fade = true; Effects(); }
+                    if (!effectsPlayed && done >= total * 0.4f) { effectsPlayed = true; Effects(); }
                 }
                 if (!interrupted)
                 {
