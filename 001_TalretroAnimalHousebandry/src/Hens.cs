@@ -496,11 +496,11 @@ namespace Talretro.AnimalHousebandry
             // three-argument Instantiate<GameObject>. The third count must load m_offspringPrefab
             // within the 12 preceding instructions. Any other shape leaves the method unchanged.
             bool ok = loadsMax.Count == 1 && callsNr.Count == 4 && instCalls.Count == 1;
-            int targetCount = ok ? callsNr[2] : -1;
+            int countIdx = ok ? callsNr[2] : -1;
             if (ok)
             {
                 ok = false;
-                for (int i = System.Math.Max(0, targetCount - 12); i < targetCount; i++)
+                for (int i = System.Math.Max(0, countIdx - 12); i < countIdx; i++)
                 {
                     if (l[i].LoadsField(offs))
                     {
@@ -522,8 +522,8 @@ namespace Talretro.AnimalHousebandry
             // static call's argument, so the stack stays balanced.
             l[maxIdx].opcode = OpCodes.Call;
             l[maxIdx].operand = AccessTools.Method(typeof(Hens), "MaxCreatures");
-            l[targetCount].opcode = OpCodes.Call;
-            l[targetCount].operand = AccessTools.Method(typeof(Hens), "CountOffspring");
+            l[countIdx].opcode = OpCodes.Call;
+            l[countIdx].operand = AccessTools.Method(typeof(Hens), "CountOffspring");
             // The new egg is on the stack. OnLaid takes it plus this and returns it, leaving the
             // stack as before.
             l.Insert(instIdx + 1, new CodeInstruction(OpCodes.Ldarg_0));
