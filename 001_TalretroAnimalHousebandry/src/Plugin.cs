@@ -298,7 +298,7 @@ namespace Talretro.AnimalHousebandry
             // Same 4096 bound as the species caches. Invalidate never clears this one, because it
             // depends only on the offspring prefab.
             if (_hen.Count > 4096) _hen.Clear();
-            v = p.m_offspring != null && Utils.GetPrefabName(p.m_offspring) == "ChickenEgg";
+            v = p.m_offspring != null && Utils.GetPrefabName(p.m_offspring) == Hens.EggPrefab;
             _hen[id] = v;
             return v;
         }
