@@ -13,7 +13,7 @@ namespace Talretro.AnimalHousebandry
         /// puts it back, so a nested AddItem sees its own item and the outer call gets its item
         /// back afterwards.
         /// </summary>
-        [System.ThreadStaticAttribute] internal static ItemDrop.ItemData Incoming;
+        [System.ThreadStatic] internal static ItemDrop.ItemData Incoming;
 
         /// <summary>
         /// Bit mask of the egg marks: 0 unmarked, 1 infertile, 2 on straw, 3 both. Two items may
