@@ -65,7 +65,7 @@ namespace Talretro.AnimalHousebandry
     // The incoming item rides in a thread-static so the FindFreeStackItem
     // postfix can read it without changing any method signatures.
     [HarmonyPatch(typeof(Inventory), "AddItem", new System.Type[] { typeof(ItemDrop.ItemData) })]
-    internal static class EggAdd1_Patch
+    internal static class EggAddItem_Patch
     {
         [HarmonyPrefix]
         private static void Prefix(ItemDrop.ItemData item, out ItemDrop.ItemData __state)
@@ -85,7 +85,7 @@ namespace Talretro.AnimalHousebandry
     }
 
     [HarmonyPatch(typeof(Inventory), "AddItem", new System.Type[] { typeof(ItemDrop.ItemData), typeof(Vector2i) })]
-    internal static class EggAdd2_Patch
+    internal static class EggAddItemAt_Patch
     {
         [HarmonyPrefix]
         private static void Prefix(ItemDrop.ItemData item, out ItemDrop.ItemData __state)
