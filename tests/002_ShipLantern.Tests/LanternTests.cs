@@ -99,7 +99,7 @@ public class LanternTests
         => Assert.True((want - got).magnitude < tolerance, $"want {want.ToString("F3")}, got {got.ToString("F3")}");
 
     [Fact]
-    public void J1_LongshipGetsAMountOnItsHeadOneFrameAfterAwake()
+    public void LongshipGetsAMountOnItsHeadOneFrameAfterAwake()
     {
         Ship ship = NewShip();
         Assert.Null(ship.GetComponentInChildren<HeadSlot>(true));
@@ -125,7 +125,7 @@ public class LanternTests
     }
 
     [Fact]
-    public void J2_HoverAndOpenHandOwnershipToTheOpener()
+    public void HoverAndOpenHandOwnershipToTheOpener()
     {
         HeadSlot slot = Mount();
         Localization.instance.AddWord("piece_container_empty", "empty");
@@ -157,7 +157,7 @@ public class LanternTests
     }
 
     [Fact]
-    public void J3_OnlyAcceptedItemsGoIntoTheMount()
+    public void OnlyAcceptedItemsGoIntoTheMount()
     {
         Inventory inv = Mount().GetInventory();
         ItemDrop.ItemData sword = Item("SwordIron");
@@ -184,7 +184,7 @@ public class LanternTests
     }
 
     [Fact]
-    public void J4_TakeAllMovesWhatFitsAndStackAllDoesNothing()
+    public void TakeAllMovesWhatFitsAndStackAllDoesNothing()
     {
         HeadSlot slot = Mount();
         Inventory inv = slot.GetInventory();
@@ -212,7 +212,7 @@ public class LanternTests
     }
 
     [Fact]
-    public void J5_ContentsAreSavedInTheShipZdoAndOtherViewsReloadThem()
+    public void ContentsAreSavedInTheShipZdoAndOtherViewsReloadThem()
     {
         HeadSlot slot = Mount();
         ZDO zdo = slot.GetComponentInParent<ZNetView>().GetZDO();
@@ -235,7 +235,7 @@ public class LanternTests
     }
 
     [Fact]
-    public void J6_ALanternShowsAChainedVisualWithAStrongerLight()
+    public void ALanternShowsAChainedVisualWithAStrongerLight()
     {
         LanternPrefab();
         HeadSlot slot = Mount();
@@ -257,7 +257,7 @@ public class LanternTests
     }
 
     [Fact]
-    public void J6_NoVisualInBatchModeOrWithoutThePrefab()
+    public void NoVisualInBatchModeOrWithoutThePrefab()
     {
         HeadSlot slot = Mount();
         slot.GetInventory().AddItem(Item("Lantern"));
@@ -275,7 +275,7 @@ public class LanternTests
     }
 
     [Fact]
-    public void J7_TheChainHangsFromTheTipAndSwingsBackUnderIt()
+    public void TheChainHangsFromTheTipAndSwingsBackUnderIt()
     {
         LanternPrefab();
         HeadSlot slot = Mount();
@@ -298,7 +298,7 @@ public class LanternTests
     }
 
     [Fact]
-    public void J8_TheArmIsBuiltOnceAndPlacedFromTheSettings()
+    public void TheArmIsBuiltOnceAndPlacedFromTheSettings()
     {
         LanternPrefab();
         HeadSlot slot = Mount();
@@ -325,7 +325,7 @@ public class LanternTests
     }
 
     [Fact]
-    public void J9_EnabledOffPatchesNothingAndLogHeadBoundsLogs()
+    public void EnabledOffPatchesNothingAndLogHeadBoundsLogs()
     {
         var harmony = new Harmony(Plugin.Guid);
         harmony.UnpatchAll(Plugin.Guid);
