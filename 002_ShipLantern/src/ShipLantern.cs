@@ -254,9 +254,9 @@ namespace ShipLantern
             fNview.SetValue(this, nv);
             fInv.SetValue(this, inv);
             // The RPC names must be identical on every peer that has the mod.
-            nv.Register<long>("PHL_RequestOpen", RPC_RequestOpen2);
-            nv.Register<bool>("PHL_OpenResponse", RPC_OpenResponse2);
-            Load2(true);
+            nv.Register<long>("PHL_RequestOpen", RPC_RequestOpen);
+            nv.Register<bool>("PHL_OpenResponse", RPC_OpenResponse);
+            Load(true);
             // Polling once a second picks up contents written by other owners.
             InvokeRepeating("Poll", 1f, 1f);
         }
@@ -315,7 +315,7 @@ namespace ShipLantern
         }
 
         /// <summary>Ownership is handed to the opener so the container GUI works for them.</summary>
-        private void RPC_RequestOpen2(long sender, long playerID)
+        private void RPC_RequestOpen(long sender, long playerID)
         {
             // Only the current owner answers, so just one peer grants or refuses.
             if (!nv.IsOwner()) return;
@@ -333,7 +333,7 @@ namespace ShipLantern
             nv.InvokeRPC(sender, "PHL_OpenResponse", new object[] { true });
         }
 
-        private void RPC_OpenResponse2(long sender, bool granted)
+        private void RPC_OpenResponse(long sender, bool granted)
         {
             var player = Player.m_localPlayer;
             if (player == null) return;
@@ -366,15 +366,15 @@ namespace ShipLantern
         private void OnInvChanged()
         {
             // inv.Load fires m_onChanged; the flag keeps a load from being saved straight back to
-            // the ZDO. Load2 updates the visual itself afterwards.
+            // the ZDO. Load updates the visual itself afterwards.
             if (loading) return;
             UpdateVisual();
             // Only the owner writes the ZDO; other peers just refresh the visual.
             if (nv == null || !nv.IsOwner()) return;
-            Save2();
+            Save();
         }
 
-        private void Save2()
+        private void Save()
         {
             var pkg = new ZPackage();
             inv.Save(pkg);
@@ -387,10 +387,10 @@ namespace ShipLantern
         private void Poll()
         {
             if (nv == null || !nv.IsValid()) return;
-            Load2(false);
+            Load(false);
         }
 
-        private void Load2(bool force)
+        private void Load(bool force)
         {
             var z = nv.GetZDO();
             if (!force && z.DataRevision == lastRev) return;
