@@ -110,14 +110,14 @@ namespace ShipLantern
             Bounds bodyB = top.bounds;
             // The chain attaches 0.06 below the top of the body mesh's bounding box, centred in X
             // and Z.
-            Vector3 Ganchor = new Vector3(bodyB.center.x, bodyB.max.y - 6f / 100f, bodyB.center.z);
-            bm.transform.localPosition = -Ganchor;
+            Vector3 attach = new Vector3(bodyB.center.x, bodyB.max.y - 6f / 100f, bodyB.center.z);
+            bm.transform.localPosition = -attach;
             bm.AddComponent<MeshFilter>().sharedMesh = top;
             bm.AddComponent<MeshRenderer>().sharedMaterial = sharedMat;
             ch.body = bodyWrap.transform;
             // Positive whenever the anchor is above the bbox centre. Layout subtracts a further
             // 0.06 from it for the body segment.
-            ch.bodyHalf = Ganchor.y - bodyB.center.y;
+            ch.bodyHalf = attach.y - bodyB.center.y;
 
             // lantern glow (vanilla Point Light + flare, copied)
             if (pointLight != null)
@@ -125,9 +125,9 @@ namespace ShipLantern
                 var lo = UnityEngine.Object.Instantiate(pointLight.gameObject, bodyWrap.transform);
                 lo.name = "LanternLight";
                 lo.SetActive(true);
-                // The holder is shifted by -Ganchor, so copied children need the same shift to
+                // The holder is shifted by -attach, so copied children need the same shift to
                 // keep their place on the mesh.
-                lo.transform.localPosition = pointLight.localPosition - Ganchor;
+                lo.transform.localPosition = pointLight.localPosition - attach;
                 lo.transform.localRotation = Quaternion.identity;
                 lo.transform.localScale = Vector3.one;
                 foreach (var L in lo.GetComponentsInChildren<Light>(true))
@@ -138,7 +138,7 @@ namespace ShipLantern
                 var fo = UnityEngine.Object.Instantiate(flare.gameObject, bodyWrap.transform);
                 fo.name = "LanternFlare";
                 fo.SetActive(true);
-                fo.transform.localPosition = flare.localPosition - Ganchor;
+                fo.transform.localPosition = flare.localPosition - attach;
                 fo.transform.localRotation = Quaternion.identity;
                 fo.transform.localScale = Vector3.one;
             }
