@@ -110,7 +110,7 @@ namespace ShipLantern
             Bounds bodyB = top.bounds;
             // The chain attaches 0.06 below the top of the body mesh's bounding box, centred in X
             // and Z.
-            Vector3 attach = new Vector3(bodyB.center.x, bodyB.max.y - 6f / 100f, bodyB.center.z);
+            Vector3 attach = new Vector3(bodyB.center.x, bodyB.max.y - 0.06f, bodyB.center.z);
             bm.transform.localPosition = -attach;
             bm.AddComponent<MeshFilter>().sharedMesh = top;
             bm.AddComponent<MeshRenderer>().sharedMaterial = sharedMat;
@@ -164,7 +164,7 @@ namespace ShipLantern
             // Example: link height 0.1, scale 2, spacing 0.8 gives a segment of 0.16.
             for (int i = 0; i < n; i++) cm.SegLen[i] = linkLen[i] * s * Plugin.LinkSpacing.Value;
             // Example: bodyHalf 0.3 at scale 2 gives (0.3 - 0.06) * 2 = 0.48.
-            cm.SegLen[n] = (bodyHalf - (6f / 100f)) * s;
+            cm.SegLen[n] = (bodyHalf - 0.06f) * s;
 
             foreach (var L in links) L.localScale = Vector3.one * s;
             body.localScale = Vector3.one * s;
