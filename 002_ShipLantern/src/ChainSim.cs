@@ -215,13 +215,13 @@ namespace ShipLantern
         }
 
         /// <summary>
-        /// Returns the first mesh whose name starts with the key, searching inactive children too,
+        /// Returns the first mesh whose name starts with the prefix, searching inactive children too,
         /// or null.
         /// </summary>
-        private static Mesh FindMesh(GameObject prefab, string contains)
+        private static Mesh FindMesh(GameObject prefab, string prefix)
         {
             foreach (var mf in prefab.GetComponentsInChildren<MeshFilter>(true))
-                if (mf.sharedMesh != null && mf.sharedMesh.name.StartsWith(contains))
+                if (mf.sharedMesh != null && mf.sharedMesh.name.StartsWith(prefix))
                     return mf.sharedMesh;
             return null;
         }
