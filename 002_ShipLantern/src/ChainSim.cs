@@ -131,7 +131,7 @@ namespace ShipLantern
                 lo.transform.localRotation = Quaternion.identity;
                 lo.transform.localScale = Vector3.one;
                 foreach (var L in lo.GetComponentsInChildren<Light>(true))
-                    L.range *= Plugin.LightRange.Value;
+                    L.range *= Plugin.LightRangeMultiplier.Value;
             }
             if (flare != null)
             {

@@ -21,7 +21,7 @@ namespace ShipLantern
         public static ConfigEntry<string> AcceptedItems;
         public static ConfigEntry<bool> ShowArm;
         public static ConfigEntry<float> ArmYaw, ArmPitch, LinkSpacing;
-        public static ConfigEntry<float> OffsetX, OffsetY, OffsetZ, VisualScale, LightRange;
+        public static ConfigEntry<float> OffsetX, OffsetY, OffsetZ, VisualScale, LightRangeMultiplier;
         public static ConfigEntry<float> Gravity, Damping, IdleSway, BackLimit, Smoothing;
         public static ConfigEntry<int> ChainLinks;
         public static ConfigEntry<bool> LogBounds;
@@ -45,7 +45,7 @@ namespace ShipLantern
             IdleSway = Config.Bind("3 Chain", "IdleSway", 0.0f, new ConfigDescription("Small constant sea-breeze sway (m/s2), so the lantern is never perfectly still.", new AcceptableValueRange<float>(0, 2f)));
             Smoothing = Config.Bind("3 Chain", "Smoothing", 0.045f, new ConfigDescription("Seconds over which the lantern's hanging point is smoothed before the swing is worked out. Higher = calmer lantern that follows the ship's rocking more slowly, 0 = follows every jolt (jittery).", new AcceptableValueRange<float>(0f, 0.3f)));
             BackLimit = Config.Bind("3 Chain", "BackLimit", 0.6f, new ConfigDescription("How far (metres) the chain may swing back past the hanging point towards the ship's head before it is stopped.", new AcceptableValueRange<float>(0, 1.0f)));
-            LightRange = Config.Bind("2 Placement", "LightRangeMultiplier", 2.0f, new ConfigDescription("Multiplier on the lantern light range.", new AcceptableValueRange<float>(0, 5f)));
+            LightRangeMultiplier = Config.Bind("2 Placement", "LightRangeMultiplier", 2.0f, new ConfigDescription("Multiplier on the lantern light range.", new AcceptableValueRange<float>(0, 5f)));
             LogBounds = Config.Bind("9 Debug", "LogHeadBounds", false, "Debug: log the ship head mesh bounds, the visual changes and the chain build for every ship (helps tuning the placement).");
             // When disabled, the settings are still bound but nothing is patched.
             if (!Enabled.Value) return;
