@@ -309,8 +309,7 @@ namespace ShipLantern
         public bool Interact(Humanoid character, bool hold, bool alt)
         {
             if (hold || nv == null) return false;
-            long id = global::Game.instance.GetPlayerProfile().GetPlayerID();
-            nv.InvokeRPC("PHL_RequestOpen", id);
+            nv.InvokeRPC("PHL_RequestOpen", global::Game.instance.GetPlayerProfile().GetPlayerID());
             return true;
         }
 
