@@ -1,4 +1,4 @@
-// J16-J18: working with the other performance mod (its stand-in, loaded beside 003 from the start).
+// Working with the other performance mod (its stand-in, loaded beside 003 from the start).
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -31,7 +31,7 @@ public class CompatTests
     }
 
     [Fact]
-    public void J16_FloatersStayWithNordVPO_TheOtherModsSwitchIsOffInMemoryOnly_AndTurnedOffAgain()
+    public void FloatersStayWithNordVPO_TheOtherModsSwitchIsOffInMemoryOnly_AndTurnedOffAgain()
     {
         ConfigEntry<bool> fast = PerfModPlugin.FastFloaters;
         Assert.False(fast.Value);
@@ -45,7 +45,7 @@ public class CompatTests
     }
 
     [Fact]
-    public void J16_WithTheOtherModAsOwner_FloaterBatchingIsNotApplied_AndTheLogSaysSo()
+    public void WithTheOtherModAsOwner_FloaterBatchingIsNotApplied_AndTheLogSaysSo()
     {
         Compat<VeeCompat.FloaterOwner>("Water floaters, when Valheim Enhanced Edition is installed").Value = VeeCompat.FloaterOwner.VEE;
         try
@@ -65,14 +65,14 @@ public class CompatTests
     }
 
     [Fact]
-    public void J16_AMissingFastFloatersEntryIsWarned()
+    public void AMissingFastFloatersEntryIsWarned()
     {
         VeeCompat.TakeOverFloaters(new ConfigFile(Path.Combine(TestHost.Root, "without-floaters.cfg"), false));
         Assert.True(TestHost.Logged("Water / FastFloaters setting was not found; both mods may update water floaters."));
     }
 
     [Fact]
-    public void J17_ObjectsTheStreamingRemovesReachTheOtherModsZoneCache_TheFirstErrorTurnsTheBridgeOff()
+    public void ObjectsTheStreamingRemovesReachTheOtherModsZoneCache_TheFirstErrorTurnsTheBridgeOff()
     {
         Player player = Nord.LocalPlayer(Vector3.zero);
         ZNetView[] rocks = Rocks(3, Vector3.zero);
@@ -102,7 +102,7 @@ public class CompatTests
     }
 
     [Fact]
-    public void J18_AfterAJoinMergedBuildingsGoOff4sLaterAndOn2sAfter_WithoutSaving_NeverDoesNothing()
+    public void AfterAJoinMergedBuildingsGoOff4sLaterAndOn2sAfter_WithoutSaving_NeverDoesNothing()
     {
         // Lets a switch that an earlier join scheduled run out; the loading screen is up meanwhile.
         TestHost.Frames(65, 0.1f);

@@ -1,4 +1,4 @@
-// J19-J22: the components the start adds: particle culling, shadow caps, the heap reserve and the
+// The components the start adds: particle culling, shadow caps, the heap reserve and the
 // garbage collection plan.
 using System;
 using System.Linq;
@@ -19,7 +19,7 @@ public class ComponentsTests
     private static int ManualCollections() => int.Parse(Regex.Match(GcTuning.Describe(), @"manual collections (\d+)").Groups[1].Value);
 
     [Fact]
-    public void J19_FarParticlesAreHidden_ShownAgainInside90Percent_AndAllShownWhenSwitchedOff()
+    public void FarParticlesAreHidden_ShownAgainInside90Percent_AndAllShownWhenSwitchedOff()
     {
         Nord.MainCamera(Vector3.zero);
         ParticleSystemRenderer far = Nord.At<ParticleSystemRenderer>(new Vector3(200f, 0f, 0f), "Smoke");
@@ -47,7 +47,7 @@ public class ComponentsTests
     }
 
     [Fact]
-    public void J20_ShadowDistanceAndCascadesAreCapped_AndZeroRestoresTheGamesValues()
+    public void ShadowDistanceAndCascadesAreCapped_AndZeroRestoresTheGamesValues()
     {
         float distance = QualitySettings.shadowDistance;
         int cascades = QualitySettings.shadowCascades;
@@ -79,7 +79,7 @@ public class ComponentsTests
     }
 
     [Fact]
-    public void J21_TheReserveIsAllocatedAndReleasedWithItsLogLine_ZeroDoesNothing()
+    public void TheReserveIsAllocatedAndReleasedWithItsLogLine_ZeroDoesNothing()
     {
         // The tests start with a reserve of 0, so it has not run yet.
         TestHost.Frames(5);
@@ -109,7 +109,7 @@ public class ComponentsTests
     }
 
     [Fact]
-    public void J22_ManualCollectsInSlicesOverTheLimitAndFullyOnLoadingScreens_GameHandsBack_CollectionsAreLogged()
+    public void ManualCollectsInSlicesOverTheLimitAndFullyOnLoadingScreens_GameHandsBack_CollectionsAreLogged()
     {
         Nord.LocalPlayer(Vector3.zero);
         Gc<bool>("Log garbage collections").Value = true;

@@ -1,4 +1,4 @@
-// J6-J15: each of the ten feature classes, switched on (as the start leaves them) and off.
+// Each of the ten feature classes, switched on (as the start leaves them) and off.
 using System.Linq;
 using NordVPO.Patches.Water;
 using UnityEngine;
@@ -18,7 +18,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J6_ObjectStreamingCreatesNearestFirstRemovesLeaversAndEndsLongLoadingScreens()
+    public void ObjectStreamingCreatesNearestFirstRemovesLeaversAndEndsLongLoadingScreens()
     {
         Player player = Nord.LocalPlayer(Vector3.zero);
         ZDO[] rocks = RocksAlongX(30);
@@ -47,7 +47,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J6_ObjectStreamingOff_GameCreatesTenInListOrder()
+    public void ObjectStreamingOff_GameCreatesTenInListOrder()
     {
         Nord.Switch("Object streaming");
         Nord.LocalPlayer(Vector3.zero);
@@ -58,7 +58,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J7_SupportIsCachedUntilANeighbourChanges()
+    public void SupportIsCachedUntilANeighbourChanges()
     {
         WearNTear ground = Nord.At<WearNTear>(Vector3.zero), wall = Nord.At<WearNTear>(new Vector3(0f, 2f, 0f));
         WearNTear beam = Nord.At<WearNTear>(new Vector3(2f, 2f, 0f));
@@ -86,7 +86,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J8_SoundsOutOfRangeAreMutedAndComeBack()
+    public void SoundsOutOfRangeAreMutedAndComeBack()
     {
         Camera camera = Nord.MainCamera(Vector3.zero);
         AudioSource Sound(float x)
@@ -114,7 +114,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J9_EffectsFartherThan288mAreNotDrawn()
+    public void EffectsFartherThan288mAreNotDrawn()
     {
         Nord.MainCamera(Vector3.zero);
         GameObject smoke = Nord.Prefab("vfx_smoke");
@@ -151,7 +151,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J10_TreeLeavesGetACutOffAndIdenticalMaterialsAreShared()
+    public void TreeLeavesGetACutOffAndIdenticalMaterialsAreShared()
     {
         Nord.MainCamera(Vector3.zero);
         SceneWithPrefabs(out GameObject tree, out Renderer[] rocks);
@@ -171,7 +171,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J11_FlickeringLightsAreBatchedWithTheGameResult()
+    public void FlickeringLightsAreBatchedWithTheGameResult()
     {
         LightFlicker[] lights = Enumerable.Range(0, 3).Select(i =>
         {
@@ -198,7 +198,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J12_WaveHeightsComeFromNordVPOsFunctionWithTheGameHeights()
+    public void WaveHeightsComeFromNordVPOsFunctionWithTheGameHeights()
     {
         Vector3[] points = { new Vector3(0f, 0f, 0f), new Vector3(13.5f, 0f, -7f), new Vector3(-250f, 0f, 900f) };
         Assert.True(Nord.Patched(typeof(WaterVolume), nameof(WaterVolume.CalcWave)));
@@ -211,7 +211,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J13_ZoneLocationsComeFromTheLookupAndFollowNewAndRemovedLocations()
+    public void ZoneLocationsComeFromTheLookupAndFollowNewAndRemovedLocations()
     {
         Location village = Nord.At<Location>(new Vector3(130f, 0f, 0f));
         Nord.At<Location>(new Vector3(0f, 0f, 10f));
@@ -231,7 +231,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J14_EquipmentIsReadFromTheZdoOnlyWhenItChanged()
+    public void EquipmentIsReadFromTheZdoOnlyWhenItChanged()
     {
         var go = new GameObject("viking");
         go.AddComponent<ZNetView>();
@@ -254,7 +254,7 @@ public class FeatureTests
     }
 
     [Fact]
-    public void J15_GrassMaterialsGetTheirRenderQueueChanged()
+    public void GrassMaterialsGetTheirRenderQueueChanged()
     {
         int Queue()
         {

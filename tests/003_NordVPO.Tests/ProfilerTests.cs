@@ -1,4 +1,4 @@
-// J23-J25: the profiler run and its report, and the frame-time overlay.
+// The profiler run and its report, and the frame-time overlay.
 using System;
 using System.IO;
 using System.Linq;
@@ -49,7 +49,7 @@ public class ProfilerTests
     }
 
     [Fact]
-    public void J23_F11InAWorldQueuesHooks_WarmsUp_MeasuresTheRun_WritesTheReport_AndRemovesTheHooks()
+    public void F11InAWorldQueuesHooks_WarmsUp_MeasuresTheRun_WritesTheReport_AndRemovesTheHooks()
     {
         Nord.LocalPlayer(Vector3.zero);
         Nord.MainCamera(new Vector3(0f, 2f, -5f));
@@ -66,7 +66,7 @@ public class ProfilerTests
     }
 
     [Fact]
-    public void J23_OutsideAWorldTheKeySaysJoinAWorldFirst_AndWhileTypingItIsIgnored()
+    public void OutsideAWorldTheKeySaysJoinAWorldFirst_AndWhileTypingItIsIgnored()
     {
         Press(KeyCode.F11);
         Assert.Contains("NordVPO profiler: join a world first", OnScreen());
@@ -79,7 +79,7 @@ public class ProfilerTests
     }
 
     [Fact]
-    public void J24_ShiftF11TogglesTheFrameTimeOverlay_SavedToTheConfig()
+    public void ShiftF11TogglesTheFrameTimeOverlay_SavedToTheConfig()
     {
         ConfigEntry<bool> show = Nord.Entry<bool>("4 - Profiler", "Show frame time");
         Input.SetKey(KeyCode.LeftShift, true);
@@ -100,7 +100,7 @@ public class ProfilerTests
     }
 
     [Fact]
-    public void J25_TheReportCountsThePiecesAndObjectsRemovedDuringTheRun()
+    public void TheReportCountsThePiecesAndObjectsRemovedDuringTheRun()
     {
         Player player = Nord.LocalPlayer(Vector3.zero);
         ZNetScene.instance.AddPrefab(Nord.Prefab("Rock", typeof(ZNetView)));

@@ -1,4 +1,4 @@
-// J1-J5: the feature switches, ownership release, the building update interval and tiers, and the
+// The feature switches, ownership release, the building update interval and tiers, and the
 // water floater batching.
 using System;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ public class SwitchAndBuildingTests
     public SwitchAndBuildingTests() => Nord.NewWorld();
 
     [Fact]
-    public void J1_SwitchedOffFeatureIsNotPatched_FailingClassIsLogged_UnswitchedClassIsPatchedWithWarning()
+    public void SwitchedOffFeatureIsNotPatched_FailingClassIsLogged_UnswitchedClassIsPatchedWithWarning()
     {
         Assert.True(Nord.Patched(typeof(WaterVolume), nameof(WaterVolume.UpdateFloaters)));
         Nord.Switch("Water floaters batching");
@@ -44,7 +44,7 @@ public class SwitchAndBuildingTests
     }
 
     [Fact]
-    public void J2_FasterOwnershipReleaseGivesTheGameOwners()
+    public void FasterOwnershipReleaseGivesTheGameOwners()
     {
         ZNet net = ZNet.instance;
         long me = ZDOMan.GetSessionID();
@@ -86,7 +86,7 @@ public class SwitchAndBuildingTests
     }
 
     [Fact]
-    public void J3_BuildingPassesRunAtTheGlobalInterval()
+    public void BuildingPassesRunAtTheGlobalInterval()
     {
         Nord.Entry<float>("6 - Building updates", "Building update interval (seconds)").Value = 3f;
         var updater = new GameObject("_Updater").AddComponent<WearNTearUpdater>();
@@ -100,7 +100,7 @@ public class SwitchAndBuildingTests
     }
 
     [Fact]
-    public void J4_DistanceTiersSkipFarPiecesOnMostPassesAndNearPiecesNever()
+    public void DistanceTiersSkipFarPiecesOnMostPassesAndNearPiecesNever()
     {
         Nord.LocalPlayer(Vector3.zero);
         new GameObject("_Updater").AddComponent<WearNTearUpdater>();
@@ -115,7 +115,7 @@ public class SwitchAndBuildingTests
     }
 
     [Fact]
-    public void J5_WaterFloatersAreUpdatedOncePerFrame()
+    public void WaterFloatersAreUpdatedOncePerFrame()
     {
         WaterVolume a = Nord.At<WaterVolume>(Vector3.zero), b = Nord.At<WaterVolume>(new Vector3(0f, 0.5f, 0f));
         Floater both = Nord.At<Floater>(new Vector3(1f, 0f, 1f)), one = Nord.At<Floater>(new Vector3(5f, 0f, 1f));
