@@ -31,7 +31,7 @@ public class CompatTests
     }
 
     [Fact]
-    public void FloatersStayWithNordVPO_TheOtherModsSwitchIsOffInMemoryOnly_AndTurnedOffAgain()
+    public void WaterFloatersStayWithNordVPO_TheOtherModsSwitchIsOffInMemoryOnly_AndTurnedOffAgain()
     {
         ConfigEntry<bool> fast = PerfModPlugin.FastFloaters;
         Assert.False(fast.Value);
