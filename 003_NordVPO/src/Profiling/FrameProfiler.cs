@@ -788,8 +788,8 @@ public sealed class FrameProfiler : MonoBehaviour
 
             var psys = UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None);
             int played = psys.Count(ps => ps && ps.isPlaying);
-            int pct = psys.Where(ps => ps && ps.isPlaying).Sum(ps => ps.particleCount);
-            sb.AppendLine($"  particle systems playing: {played} ({pct} particles)");
+            int particles = psys.Where(ps => ps && ps.isPlaying).Sum(ps => ps.particleCount);
+            sb.AppendLine($"  particle systems playing: {played} ({particles} particles)");
 
             var zone = ZoneSystem.GetZone(at);
             var objs = new List<ZDO>();
