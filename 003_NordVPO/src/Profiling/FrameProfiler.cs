@@ -122,7 +122,7 @@ public sealed class FrameProfiler : MonoBehaviour
 
     // What ran between "scripts started this frame" and "scripts finished this frame". The rest of the frame
     // (physics, rendering submission, GPU wait, garbage collection, engine internals) was invisible to the per-method list.
-    private long PhaseStartPrev;
+    private long _phaseStartPrev;
     // Unity's own performance counters: where the time is, and what the renderer is doing.
     private readonly List<(string Name, ProfilerRecorder Rec)> _markers = new();
     private string _markerNote = "";
@@ -328,7 +328,7 @@ public sealed class FrameProfiler : MonoBehaviour
                     }
                     var top = deltas.OrderByDescending(x => x.Value).Take(big ? 10 : 4).Select(x => $"{x.Key} {x.Value:0.0}").ToArray();
                     // The frame was inside Unity's own loop for phaseMs; the rest of the wall-clock frame went somewhere else.
-                    var phaseMs = (PhaseEnd.Stamp - PhaseStartPrev) * TickMs;
+                    var phaseMs = (PhaseEnd.Stamp - _phaseStartPrev) * TickMs;
                     var gcLine = "";
                     try { if (_gcUsed.Valid) gcLine = $" | heap {_gcUsed.LastValue / 1048576.0:0} of {_gcReserved.LastValue / 1048576.0:0} MB, allocated in frame {_gcAlloc.LastValue / 1048576.0:0.0} MB"; } catch { }
                     // The "+#;-#;0" format shows the change in loaded objects with its sign, and
@@ -341,7 +341,7 @@ public sealed class FrameProfiler : MonoBehaviour
             else Destroyed.Clear();   // keep the list from filling up with frames that are not reported
             // These baselines are refreshed on every counted frame, slow or not, so the next
             // frame's deltas cover exactly one frame.
-            PhaseStartPrev = PhaseStart.Stamp;
+            _phaseStartPrev = PhaseStart.Stamp;
             for (var i = 0; i < _hitchStats.Length; i += 1) _hitchPrev![i] = _hitchStats[i].Ticks;
             _hitchGc = gc;
             _hitchObjects = objects;
@@ -414,7 +414,7 @@ public sealed class FrameProfiler : MonoBehaviour
         StartMarkers();
         Counting = true;
         // Baseline for the first counted frame, so its scripts figure does not span the warm-up.
-        PhaseStartPrev = PhaseStart.Stamp;
+        _phaseStartPrev = PhaseStart.Stamp;
         Destroyed.Clear();
         DestroyedTotals.Clear();
         _broken = _removed = 0;
