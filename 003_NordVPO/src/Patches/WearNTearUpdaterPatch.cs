@@ -79,7 +79,7 @@ public static class WearNTearUpdaterPatch {
   if (pieceInterval <= 1) return true;
   // The multiply wraps in unchecked arithmetic; the top 16 bits give an offset of 0 to 65535, so
   // pieces of one tier are spread over different passes.
-  uint offset = (uint)((uint)(instanceId * unchecked((int)2654435761U)) >> 16);
+  uint offset = (uint)(instanceId * unchecked((int)2654435761U)) >> 16;
   return ((uint)pass + offset) % (uint)pieceInterval == 0u;
  }
 
