@@ -560,7 +560,7 @@ public sealed class FrameProfiler : MonoBehaviour
         // the raw count.
         var frames = Math.Max(1, _frames);
         var sb = new StringBuilder();
-        sb.AppendLine($"NordVPO {"0.1.28"} profile, {DateTime.Now:yyyy-MM-dd HH:mm:ss}, {seconds:0} s, {_frames} frames");
+        sb.AppendLine($"NordVPO 0.1.28 profile, {DateTime.Now:yyyy-MM-dd HH:mm:ss}, {seconds:0} s, {_frames} frames");
         var player = Player.m_localPlayer;
         if (player) sb.AppendLine($"Position {player.transform.position:F0}, zone {ZoneSystem.GetZone(player.transform.position)}");
         sb.AppendLine();
