@@ -178,7 +178,7 @@ public sealed class GcTuning : MonoBehaviour
         // Dropping the chunks and collecting frees the memory. The before, held and after heap
         // sizes are logged.
         _chunks.Clear(); // hand it back: the heap stays big
-        System.GC.Collect();
+        GC.Collect();
         var after = Profiler.GetMonoHeapSizeLong();
         _reserveDone = true;
         _reserveResult = $"heap {_heapBefore >> 20} -> {reserved >> 20} while held -> {after >> 20} MB after release";
@@ -259,7 +259,7 @@ public sealed class GcTuning : MonoBehaviour
         }
         else
         {
-            System.GC.Collect();
+            GC.Collect();
             _manualCollections++;
         }
     }
@@ -277,7 +277,7 @@ public sealed class GcTuning : MonoBehaviour
     private void LogCollections()
     {
         if (!_logEvery.Value) return;
-        int n = System.GC.CollectionCount(0);
+        int n = GC.CollectionCount(0);
         if (n == _lastCount) return;
         // Several collections may have finished since the previous frame.
         int delta = n - _lastCount;
