@@ -60,10 +60,10 @@ public sealed class ParticleCuller : MonoBehaviour
             _cursor = 0;
         }
 
-        const int per_frame = 64;
+        const int PerFrame = 64;
         // At least 64 renderers per frame, or enough to cover the whole list in about 30 frames.
         // With 3000 renderers that is 3000/30+1 = 101 per frame; with 500 it stays at 64.
-        int budget = Mathf.Max(per_frame, _renderers.Count / 30 + 1);
+        int budget = Mathf.Max(PerFrame, _renderers.Count / 30 + 1);
         var pos = cam.transform.position;
         float far = _distance?.Value ?? 120f;
         float far2 = far * far;
