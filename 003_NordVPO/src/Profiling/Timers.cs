@@ -370,7 +370,7 @@ namespace NordVPO.Profiling
         private static void Pre(out State __state)
         {
             // A zero timestamp marks "not timing"; every postfix returns early on it.
-            __state = Active ? new State { T = Stopwatch.GetTimestamp(), A = AllocNow() } : default;
+            __state = Active ? new State { Timestamp = Stopwatch.GetTimestamp(), AllocStart = AllocNow() } : default;
         }
 
         /// <summary>
@@ -379,12 +379,12 @@ namespace NordVPO.Profiling
         /// </summary>
         private static void ScopePost(State __state, string profileScope)
         {
-            if (__state.T == 0 || profileScope == null)
+            if (__state.Timestamp == 0 || profileScope == null)
             {
                 return;
             }
 
-            long dt = Stopwatch.GetTimestamp() - __state.T;
+            long dt = Stopwatch.GetTimestamp() - __state.Timestamp;
             if (!Scopes.TryGetValue(profileScope, out Stat st))
             {
                 // The display name drops the "MonoUpdaters." prefix.
@@ -396,12 +396,12 @@ namespace NordVPO.Profiling
             // counts in both rows.
             st.Ticks += dt;
             st.Calls++;
-            st.AllocBytes += AllocNow() - __state.A;
+            st.AllocBytes += AllocNow() - __state.AllocStart;
         }
 
         private static void SystemPost(State __state, MethodBase __originalMethod)
         {
-            if (__state.T == 0)
+            if (__state.Timestamp == 0)
             {
                 return;
             }
@@ -409,24 +409,24 @@ namespace NordVPO.Profiling
             // Looked up by the original method, so one shared postfix serves every game system.
             if (Systems.TryGetValue(__originalMethod, out Stat st))
             {
-                st.Ticks += Stopwatch.GetTimestamp() - __state.T;
+                st.Ticks += Stopwatch.GetTimestamp() - __state.Timestamp;
                 st.Calls++;
-                st.AllocBytes += AllocNow() - __state.A;
+                st.AllocBytes += AllocNow() - __state.AllocStart;
             }
         }
 
         private static void ModPost(State __state, MethodBase __originalMethod)
         {
-            if (__state.T == 0)
+            if (__state.Timestamp == 0)
             {
                 return;
             }
 
             if (ModMethods.TryGetValue(__originalMethod, out Stat st))
             {
-                st.Ticks += Stopwatch.GetTimestamp() - __state.T;
+                st.Ticks += Stopwatch.GetTimestamp() - __state.Timestamp;
                 st.Calls++;
-                st.AllocBytes += AllocNow() - __state.A;
+                st.AllocBytes += AllocNow() - __state.AllocStart;
             }
         }
 
@@ -435,8 +435,8 @@ namespace NordVPO.Profiling
             /// <summary>
             /// Stopwatch timestamp from Pre; 0 means the call is not measured.
             /// </summary>
-            public long T;
-            public long A;     // thread-allocation baseline from Pre
+            public long Timestamp;
+            public long AllocStart; // thread-allocation baseline from Pre
         }
 
         private sealed class Pending
