@@ -91,7 +91,7 @@ namespace TrinketRebalance
                 TrinketDef def = Gain.Trinket(player);
                 bool swimming = player.IsSwimming();
                 if (def != null && def.Aff.SwimPerSecond > 0f && swimming && !player.IsDead() && dt > 0f)
-                    Gain.AddFrom(player, def.Aff.SwimPerSecond * Levels.AffinityFraction(def, Levels.LevelOf(Gain.TrinketItem(player))) * dt, null, 15);
+                    Gain.AddFrom(player, def.Aff.SwimPerSecond * Levels.AffinityFraction(def, Levels.LevelOf(Gain.TrinketItem(player))) * dt, null, (int)Src.Swimming);
 
                 Levels.Refresh(player, def, false);
 
@@ -111,7 +111,7 @@ namespace TrinketRebalance
                         int due = Mathf.Min(Mathf.Max(1, Mathf.RoundToInt(rush.m_ttl)), Mathf.FloorToInt(t) + 1);
                         float perTick = Cfg.ForsakenPowerPerSecond.Value;
                         // A loop, so a long frame still pays every tick it skipped.
-                        while (s_ticksGiven < due) { s_ticksGiven++; Gain.AddFrom(player, perTick, null, 16); }
+                        while (s_ticksGiven < due) { s_ticksGiven++; Gain.AddFrom(player, perTick, null, (int)Src.ForsakenTick); }
                     }
                     else s_rushClone = null;
                 }

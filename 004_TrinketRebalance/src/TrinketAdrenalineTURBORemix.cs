@@ -228,7 +228,7 @@ namespace TrinketRebalance
             if (!__state || Queued(__instance) != 0f) return;
             if (!Rebalance.Active || __instance != Player.m_localPlayer) return;
             float norm = Cfg.NormalDodge.Value;
-            if (norm != 0f) Gain.AddFrom(__instance, norm, null, 14);
+            if (norm != 0f) Gain.AddFrom(__instance, norm, null, (int)Src.Dodge);
         }
     }
 
