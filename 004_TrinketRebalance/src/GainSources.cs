@@ -11,7 +11,7 @@ namespace TrinketRebalance
         Dodge, Swimming, ForsakenTick
     }
 
-    // Growth announcement categories.
+    // Action categories, one affinity multiplier each.
     internal enum Act { None, MeleeHit, ProjectileHit, StaffAttack, Block, Parry, PerfectDodge,
         Dodge, Stagger }
 }
