@@ -166,8 +166,8 @@ namespace TrinketRebalance
                 // Block values are checked for any item that can block, not only shields.
                 if (sh.m_blockPower > 0f || sh.m_itemType == ItemDrop.ItemData.ItemType.Shield)
                 {
-                    if (sh.m_blockAdrenaline != 2f) { parts.Add("block " + F(sh.m_blockAdrenaline)); }
-                    if (sh.m_perfectBlockAdrenaline != 5f) { parts.Add("parry " + F(sh.m_perfectBlockAdrenaline)); }
+                    if (sh.m_blockAdrenaline != Cfg.CodeBlock) { parts.Add("block " + F(sh.m_blockAdrenaline)); }
+                    if (sh.m_perfectBlockAdrenaline != Cfg.CodeParry) { parts.Add("parry " + F(sh.m_perfectBlockAdrenaline)); }
                 }
                 if (parts.Count == 0) { continue; }
                 itemsListed++;
@@ -206,7 +206,7 @@ namespace TrinketRebalance
         {
             // Attacks of type None are ignored, so unused secondary slots add nothing.
             if (a == null || a.m_attackType == Attack.AttackType.None) { return; }
-            if (a.m_attackAdrenaline != 1f) { parts.Add(label + " hit " + F(a.m_attackAdrenaline)); }
+            if (a.m_attackAdrenaline != Cfg.CodeMeleeHit) { parts.Add(label + " hit " + F(a.m_attackAdrenaline)); }
             if (a.m_attackUseAdrenaline != 0f) { parts.Add(label + " use " + F(a.m_attackUseAdrenaline)); }
             if (a.m_attackProjectile != null)
             {

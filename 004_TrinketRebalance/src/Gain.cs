@@ -244,7 +244,7 @@ namespace TrinketRebalance
                         break;
                     case Src.AreaHit:
                     case Src.MeleeHit:
-                        v *= Cfg.MeleeHit.Value / 1f;
+                        v *= Cfg.MeleeHit.Value / Cfg.CodeMeleeHit;
                         act = IsMagic(Weapon(ctx as Attack)) ? Act.StaffAttack : Act.MeleeHit;
                         break;
                     case Src.MeleeMiss:
@@ -258,11 +258,11 @@ namespace TrinketRebalance
                         break;
                     case Src.Block:
                         // A Block value of 2 leaves v as it was; Parry at 5 does the same below.
-                        v *= Cfg.Block.Value / 2f;
+                        v *= Cfg.Block.Value / Cfg.CodeBlock;
                         act = Act.Block;
                         break;
                     case Src.Parry:
-                        v *= Cfg.Parry.Value / 5f;
+                        v *= Cfg.Parry.Value / Cfg.CodeParry;
                         act = Act.Parry;
                         break;
                     case Src.HitTaken:
