@@ -61,7 +61,7 @@ namespace TrinketRebalance
 
         private static void Build(StringBuilder sb, ObjectDB db)
         {
-            sb.AppendLine("Trinket-AdrenalineTURBORemix 0.2.6 - game values before the mod changes them");
+            sb.AppendLine(Plugin.NAME + " " + Plugin.VERSION + " - game values before the mod changes them");
             sb.AppendLine("Written " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             sb.AppendLine();
 
