@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using TrinketRebalance;
 using UnityEngine;
 using Jotunn.Entities;
 using Jotunn.Extensions;
@@ -50,7 +49,7 @@ namespace TrinketRebalance
         private static void Postfix(Player __instance)
         {
             try { Players.OnAwake(__instance); }
-            catch (Exception e) { TrinketRebalance.Plugin.Log.LogError(e); }
+            catch (Exception e) { Plugin.Log.LogError(e); }
         }
     }
 
@@ -60,14 +59,14 @@ namespace TrinketRebalance
         private static void Postfix()
         {
             try { WorldRate.OnGameUpdated(); }
-            catch (Exception e) { TrinketRebalance.Plugin.Log.LogError(e); }
+            catch (Exception e) { Plugin.Log.LogError(e); }
         }
     }
 
     [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.Awake))]
     internal static class ZNetScene_Awake
     {
-        private static void Postfix() { TrinketRebalance.Plugin.MarkDirty(); }
+        private static void Postfix() { Plugin.MarkDirty(); }
     }
 
     // AddAdrenaline can nest. Refunds granted by procs that start while a gain is
@@ -152,14 +151,14 @@ namespace TrinketRebalance
         /// itself are only logged.
         /// </summary>
         private static Exception Finalizer(Player __instance, float __state,
-            System.Exception __exception)
+            Exception __exception)
         {
             try
             {
                 if (__exception != null) Procs.Abort();
                 else Procs.Exit(__instance, __state);
             }
-            catch (Exception e) { TrinketRebalance.Plugin.Log.LogError(e); }
+            catch (Exception e) { Plugin.Log.LogError(e); }
             return __exception;
         }
     }
@@ -206,7 +205,7 @@ namespace TrinketRebalance
         {
             if (__state == null || !Rebalance.Active || !Cfg.UnequipEndsProc.Value) return;
             try { __instance.GetSEMan().RemoveStatusEffect(__state.NameHash(), true); }
-            catch (Exception e) { TrinketRebalance.Plugin.Log.LogError(e); }
+            catch (Exception e) { Plugin.Log.LogError(e); }
         }
     }
 
@@ -248,7 +247,7 @@ namespace TrinketRebalance
         {
             if (!__state || !Rebalance.Active) return;
             try { Runtime.StartForsakenRush(__instance, GuardianSE(__instance)); }
-            catch (Exception e) { TrinketRebalance.Plugin.Log.LogError(e); }
+            catch (Exception e) { Plugin.Log.LogError(e); }
         }
     }
 
@@ -436,7 +435,7 @@ namespace TrinketRebalance
         {
             if (__instance != Player.m_localPlayer) return;
             try { Wisp.Update(__instance); }
-            catch (Exception e) { TrinketRebalance.Plugin.Log.LogError(e); }
+            catch (Exception e) { Plugin.Log.LogError(e); }
         }
     }
 
@@ -461,7 +460,7 @@ namespace TrinketRebalance
                 if (se is SE_Demister) { s_demister = se; break; }
             }
             if (s_demister == null)
-                TrinketRebalance.Plugin.Log.LogWarning("Wisplight effect not found in the game data; Wisplight passives do nothing");
+                Plugin.Log.LogWarning("Wisplight effect not found in the game data; Wisplight passives do nothing");
             return s_demister;
         }
 
