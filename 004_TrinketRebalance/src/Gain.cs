@@ -273,7 +273,7 @@ namespace TrinketRebalance
                             // Replaces the gain outright, but only for hits with an attacker other
                             // than the player. Self-inflicted or attacker-less hits keep the
                             // game's value.
-                            if (attacker != null && attacker != (Character)p) v = t.Aff.HitTaken * frac;
+                            if (attacker != null && attacker != p) v = t.Aff.HitTaken * frac;
                         }
                         break;
                     case Src.Stagger:
