@@ -52,7 +52,7 @@ namespace TrinketRebalance
         /// </summary>
         private static readonly Dictionary<string, Site> s_byKey = new Dictionary<string, Site>();
 
-        private static readonly System.Reflection.MethodInfo s_helper =
+        private static readonly System.Reflection.MethodInfo s_addFrom =
             AccessTools.Method(typeof(Gain), nameof(AddFrom));
 
         private static readonly System.Reflection.MethodInfo s_enemyMult =
@@ -82,7 +82,7 @@ namespace TrinketRebalance
 
         public static void Patch(Harmony h)
         {
-            var helper = new HarmonyMethod(AccessTools.Method(typeof(Gain), nameof(SiteTranspiler)));
+            var siteTranspiler = new HarmonyMethod(AccessTools.Method(typeof(Gain), nameof(SiteTranspiler)));
             foreach (var s in Sites)
             {
                 var original = AccessTools.Method(s.Type, s.Method, s.Args);
@@ -96,7 +96,7 @@ namespace TrinketRebalance
                 s_byKey[Key(original)] = s;
                 try
                 {
-                    h.Patch(original, transpiler: helper);
+                    h.Patch(original, transpiler: siteTranspiler);
                 }
                 catch (Exception e)
                 {
@@ -149,7 +149,7 @@ namespace TrinketRebalance
                     // Sources are matched to calls purely by their order in the IL.
                     var src = n < site.Sources.Length ? site.Sources[n] : Src.Unknown;
                     n++;
-                    // Helper(Character t, float v, ctx, src)
+                    // AddFrom(Character t, float v, ctx, src)
                     var target = new CodeInstruction(
                         site.CtxArg == 2 ? System.Reflection.Emit.OpCodes.Ldarg_2 :
                         site.CtxArg == 1 ? System.Reflection.Emit.OpCodes.Ldarg_1 :
@@ -160,7 +160,7 @@ namespace TrinketRebalance
                     target.blocks.AddRange(inst.blocks);
                     output.Add(target);
                     output.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Ldc_I4, (int)src));
-                    output.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Call, s_helper));
+                    output.Add(new CodeInstruction(System.Reflection.Emit.OpCodes.Call, s_addFrom));
                 }
                 else
                 {
