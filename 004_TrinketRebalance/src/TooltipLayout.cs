@@ -35,14 +35,14 @@ namespace TrinketRebalance
             if (cut < 0 && !passive) return raw; // an unknown shape, left untouched
 
             string stock = cut >= 0 ? raw.Substring(0, cut) : raw;
-            // The marker ends with an opening orange tag, so the growth text starts inside that
+            // The marker ends with an opening orange tag, so the active text starts inside that
             // colour.
-            string growth = cut >= 0 ? raw.Substring(cut + Marker.Length) : null;
+            string active = cut >= 0 ? raw.Substring(cut + Marker.Length) : null;
 
             // Only the first title is replaced.
             if (passive) stock = PassiveTitle.Replace(stock, "<b><color=" + PassiveColor + ">PASSIVE</color></b>", 1);
             // With no active block, only the heading changes.
-            if (growth == null) return stock;
+            if (active == null) return stock;
             string maxBar = null;
             // The max line moves from the stock block to the ACTIVE heading as its cost. The regex
             // also takes the line break after it, so no empty line is left behind.
@@ -56,26 +56,26 @@ namespace TrinketRebalance
             // Removing the trailing breaks leaves exactly one blank line before the heading.
             stock = stock.TrimEnd('\n', ' ');
             string trail = "";
-            int colorClose = growth.LastIndexOf("</color>", System.StringComparison.Ordinal);
+            int colorClose = active.LastIndexOf("</color>", System.StringComparison.Ordinal);
             if (colorClose >= 0)
             {
-                string outer = growth.Substring(colorClose + "</color>".Length);
+                string outer = active.Substring(colorClose + "</color>".Length);
                 // The marker's opening tag was cut off, so its closing tag is dropped too, but
                 // only when nothing but whitespace follows it.
-                if (outer.Trim().Length == 0) { growth = growth.Substring(0, colorClose); trail = outer; }
+                if (outer.Trim().Length == 0) { active = active.Substring(0, colorClose); trail = outer; }
             }
-            growth = growth.Trim('\n', ' ');
+            active = active.Trim('\n', ' ');
             // "$$" writes a literal "$". Three rows of " <color=orange>5</color>" become one row
             // "$inventory_blunt / $inventory_slash / $inventory_pierce: <color=orange>5</color>".
-            growth = Physical.Replace(growth, "$$inventory_blunt / $$inventory_slash / $$inventory_pierce:$1");
+            active = Physical.Replace(active, "$$inventory_blunt / $$inventory_slash / $$inventory_pierce:$1");
             // "$se_ttl: <color=orange>10</color>" becomes "Duration: <color=orange>10s</color>".
-            growth = Duration.Replace(growth, "Duration: <color=orange>$1s</color>");
+            active = Duration.Replace(active, "Duration: <color=orange>$1s</color>");
 
             var sb = new StringBuilder(stock);
             sb.Append("\n\n<b><color=").Append(ActiveColor).Append(">ACTIVE</color></b>");
             if (!string.IsNullOrEmpty(maxBar))
                 sb.Append(" <color=white>cost</color> <color=orange>").Append(maxBar).Append("</color>");
-            sb.Append('\n').Append(growth);
+            sb.Append('\n').Append(active);
             if (trail.Length > 0 && trail.Trim().Length == 0) sb.Append(trail.TrimEnd('\n', ' '));
             // This runs over the whole text, stock block included. "$inventory_fire:
             // <color=orange>+10%</color>" becomes "$inventory_fire damage:
