@@ -102,23 +102,23 @@ namespace TrinketRebalance
             if (!Rebalance.Active) return;
             // Depth was already lowered, so this slot is the one this call's Enter cleared, and it
             // holds what procs added while it ran.
-            float my = s_depth < s_refund.Length ? s_refund[s_depth] : 0f;
-            if (my > 0f)
+            float refund = s_depth < s_refund.Length ? s_refund[s_depth] : 0f;
+            if (refund > 0f)
             {
                 float cap = p.GetMaxAdrenaline();
                 // The refund only raises adrenaline, never lowers it, and stays just under the max
                 // so a refund alone never fills the bar. With max 100 and refund 120, the target
                 // is 99.
-                float want = Mathf.Min(my, cap * 0.99f);
+                float want = Mathf.Min(refund, cap * 0.99f);
                 if (Adrenaline(p) < want) Adrenaline(p) = want;
             }
             // The multiplier applies only to a positive gain. With a timer of 2 s and a multiplier
             // of 1.5, the timer becomes 3 s. A negative multiplier acts as 0 and clears the timer.
-            float kept = Cfg.DrainDelayMultiplier.Value;
-            if (v > 0f && kept != 1f && p.GetMaxAdrenaline() > 0f)
+            float delayMultiplier = Cfg.DrainDelayMultiplier.Value;
+            if (v > 0f && delayMultiplier != 1f && p.GetMaxAdrenaline() > 0f)
             {
                 ref float degen = ref DegenTimer(p);
-                degen *= Mathf.Max(0f, kept);
+                degen *= Mathf.Max(0f, delayMultiplier);
             }
         }
 
