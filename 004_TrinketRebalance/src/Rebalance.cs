@@ -136,7 +136,7 @@ namespace TrinketRebalance
             RefundByProcHash.Clear();
             DefByEffectHash.Clear();
             // Rebuilt below from the trinket recipes.
-            Requirement_GetAmount.Trinket.Clear();
+            Requirement_GetAmount.TrinketRequirements.Clear();
             bool on = Active;
             // Upgrades only apply with the rebalance on.
             bool upgrades = on && Cfg.UpgradesEnabled.Value;
@@ -238,7 +238,7 @@ namespace TrinketRebalance
                 string desc = v.Description;
                 if (note.Length > 0) desc += "\n\n" + "<color=#9FD3FF>" + note + "</color>";
                 if (scaling) desc += "\n\n" + "<color=#9FD3FF>Grows in strength with adrenaline, up to " + EffectSpec.Readable(def.ScalingEffects.Value) + " at a full bar.</color>";
-                // With upgrades off, Requirement_GetAmount.Trinket stays empty, since it was
+                // With upgrades off, Requirement_GetAmount.TrinketRequirements stays empty, since it was
                 // cleared above.
                 if (upgrades) CollectRequirements(db, def);
                 shared.m_description = desc;
@@ -288,7 +288,7 @@ namespace TrinketRebalance
                 // destroyed prefabs.
                 if (r == null || r.m_item == null || !r.m_item || r.m_item.name != def.Prefab || r.m_resources == null) continue;
                 foreach (Piece.Requirement req in r.m_resources)
-                    if (req != null) Requirement_GetAmount.Trinket.Add(req);
+                    if (req != null) Requirement_GetAmount.TrinketRequirements.Add(req);
             }
         }
 

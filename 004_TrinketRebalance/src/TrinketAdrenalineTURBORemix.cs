@@ -19,12 +19,12 @@ namespace TrinketRebalance
     internal static class Requirement_GetAmount
     {
         // Requirements from this mod's recipes only.
-        internal static readonly HashSet<Piece.Requirement> Trinket = new HashSet<Piece.Requirement>();
+        internal static readonly HashSet<Piece.Requirement> TrinketRequirements = new HashSet<Piece.Requirement>();
 
         private static void Postfix(Piece.Requirement __instance, int qualityLevel, ref int __result)
         {
             // Level 1 is the initial craft and keeps its normal cost.
-            if (qualityLevel <= 1 || Trinket.Count == 0 || !Levels.Enabled || !Trinket.Contains(__instance))
+            if (qualityLevel <= 1 || TrinketRequirements.Count == 0 || !Levels.Enabled || !TrinketRequirements.Contains(__instance))
                 return;
             ItemDrop res = __instance.m_resItem;
             // The second test catches a destroyed Unity object that is not yet null as a
