@@ -1,4 +1,4 @@
-// The rules 004's jobs rest on: effect and affinity spec parsing, level blending and unlocks, and
+// The rules 004's features rest on: effect and affinity spec parsing, level blending and unlocks, and
 // the site transpiler's count check.
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// One short test per job of 004 (J1..J26), each through the plug-in as the host starts it.
+// One short test per feature of 004, each through the plug-in as the host starts it.
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,13 +8,12 @@ using TrinketRebalance;
 using UnityEngine;
 using Xunit;
 
-public class JobTests
+public class FeatureTests
 {
     private readonly World _w = new World();
 
     private static float Bar(Player p) => p.GetAdrenaline();
 
-    // J1
     [Fact]
     public void RebalanceIsAppliedWithTheItemDatabaseAndEnabledOffRestoresTheGame()
     {
@@ -41,7 +40,6 @@ public class JobTests
         Assert.Equal("$item_trinketbronzehealth_description", s.m_description);
     }
 
-    // J2
     [Fact]
     public void AChangedConfigFileIsReloadedAndApplied()
     {
@@ -64,7 +62,6 @@ public class JobTests
         return text.Substring(start, text.IndexOf("[4 Trinket 02", start) - start);
     }
 
-    // J3
     [Fact]
     public void ServerSyncAppliesAdminOnlyEntriesAndTheServerSavesAnAdminsChange()
     {
@@ -86,7 +83,6 @@ public class JobTests
         Assert.False(TestHost.Logged("trinket settings"));
     }
 
-    // J4
     [Fact]
     public void PlayerBaseAdrenalineValuesComeFromTheConfig()
     {
@@ -113,7 +109,6 @@ public class JobTests
         return p;
     }
 
-    // J5
     [Fact]
     public void EachGainSiteScalesThePlayersGainByItsSource()
     {
@@ -143,7 +138,6 @@ public class JobTests
         Assert.Equal(18f + 6f, Bar(p), 3);    // projectile 2 x 3
     }
 
-    // J6
     [Fact]
     public void StarredEnemiesGiveMoreAdrenaline()
     {
@@ -161,7 +155,6 @@ public class JobTests
         Assert.Equal(4f + 6f + 30f, Bar(p), 3);  // the hit 1 x 3 x 2, and the stagger: Stagger 10 x 3
     }
 
-    // J7
     [Fact]
     public void DrainSpeedAndDelayFollowTheirMultipliers()
     {
@@ -175,7 +168,6 @@ public class JobTests
         Assert.InRange(Bar(p), 29.5f, 30.5f); // then 1 s at 5/s x 2
     }
 
-    // J8
     [Fact]
     public void TrinketAffinityShapesTheGains()
     {
@@ -218,7 +210,6 @@ public class JobTests
         Assert.Equal(10f, Bar(p), 3);         // unlocked at level 2: NoMissPenalty
     }
 
-    // J9
     [Fact]
     public void ADodgeRollGivesNormalDodgeOncePerDodge()
     {
@@ -231,7 +222,6 @@ public class JobTests
         Assert.Equal(2f, Bar(p), 3);
     }
 
-    // J10
     [Fact]
     public void ForsakenRushPaysPerSecondForItsDuration()
     {
@@ -248,7 +238,6 @@ public class JobTests
         Assert.False(p.ActivateGuardianPower()); // on cooldown: no second rush
     }
 
-    // J11
     [Fact]
     public void TheWorldAdrenalineRateIsSetFromTheConfig()
     {
@@ -265,7 +254,6 @@ public class JobTests
         Assert.Equal(1.2f, Game.m_adrenalineRate, 3);
     }
 
-    // J12
     [Fact]
     public void TrinketsGetCostProcAndDurationAndAPassiveWhenEquipped()
     {
@@ -286,7 +274,6 @@ public class JobTests
         Assert.NotNull(_w.Running<SE_Stats>(passive));
     }
 
-    // J13
     [Fact]
     public void ScalingTrinketsGrowWithTheBar()
     {
@@ -304,7 +291,6 @@ public class JobTests
         Assert.Contains("Adrenaline bar: <color=orange>50%</color>", live.m_tooltip);
     }
 
-    // J14
     [Fact]
     public void MeadsGetTheirDurationAndEffects()
     {
@@ -319,7 +305,6 @@ public class JobTests
         Assert.Equal(0f, lingering.m_attackStaminaUseModifier); // "vanilla"
     }
 
-    // J15
     [Fact]
     public void CustomStatsReachTheGame()
     {
@@ -344,7 +329,6 @@ public class JobTests
         Assert.Equal(HitData.DamageModifier.VeryWeak, p.GetDamageModifiers().m_slash);
     }
 
-    // J16
     [Fact]
     public void AProcRefundsAdrenalineAfterTheGainThatFiredIt()
     {
@@ -356,7 +340,6 @@ public class JobTests
         Assert.Equal(25f, Bar(p), 3);
     }
 
-    // J17
     [Fact]
     public void TastyMeadPoisonsTheDrinker()
     {
@@ -379,7 +362,6 @@ public class JobTests
         Assert.Equal(25f * 25f / (4f * 60f), poison.m_damageLeft, 3);
     }
 
-    // J18
     [Fact]
     public void WisplightAddsAndRemovesTheDemister()
     {
@@ -393,7 +375,6 @@ public class JobTests
         Assert.False(p.GetSEMan().HaveStatusEffect(demister));
     }
 
-    // J19
     [Fact]
     public void PreventWetKeepsTheLocalPlayerDry()
     {
@@ -411,7 +392,6 @@ public class JobTests
         Assert.NotNull(other.GetSEMan().AddStatusEffect(World.WetHash, true));
     }
 
-    // J20
     [Fact]
     public void UnequippingTheTrinketEndsItsProc()
     {
@@ -432,7 +412,6 @@ public class JobTests
         Assert.NotNull(_w.Running<SE_Stats>(proc));
     }
 
-    // J21
     [Fact]
     public void DumpGameValuesWritesTheFileOnce()
     {
@@ -452,7 +431,6 @@ public class JobTests
         Assert.False(File.Exists(path));
     }
 
-    // J22
     [Fact]
     public void StackedBlockStaminaReductionsStopAtZero()
     {
@@ -475,7 +453,6 @@ public class JobTests
         Assert.Equal(33f, p.GetStamina(), 3);
     }
 
-    // J23
     [Fact]
     public void TheEffectTooltipDropsTheStaminaLinesTheSpecReplaces()
     {
@@ -488,7 +465,6 @@ public class JobTests
         Assert.DoesNotContain("$se_attackstamina", tip);
     }
 
-    // J24
     [Fact]
     public void TrinketLevelsScaleTheLiveEffectsAndTooltips()
     {
@@ -513,7 +489,6 @@ public class JobTests
         Assert.Equal(15f, _w.Running<SE_Stats>(World.Shared("TrinketSilverResist").m_fullAdrenalineSE).m_ttl, 3);
     }
 
-    // J25
     [Fact]
     public void UpgradeCostsFollowTheUpgradeSettings()
     {
@@ -529,7 +504,6 @@ public class JobTests
         Assert.Equal(new[] { 8, 80 }, req.Select(r => r.GetAmount(4)));
     }
 
-    // J26
     [Fact]
     public void TheTrinketTooltipShowsTheLevelPreviewAndLayout()
     {
