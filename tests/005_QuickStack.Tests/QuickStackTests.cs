@@ -138,7 +138,7 @@ public class QuickStackTests
     // ---- jobs ----
 
     [Fact]
-    public void J1_QuickStackKeyMovesMatchingItemsIntoContainersInRadius()
+    public void QuickStackKeyMovesMatchingItemsIntoContainersInRadius()
     {
         Inventory inv = _player.GetInventory();
         Put(inv, Item("$wood", 10), 0, 1);
@@ -157,7 +157,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J2_HotkeyWithAChestOpenStacksIntoThatChestOnly()
+    public void HotkeyWithAChestOpenStacksIntoThatChestOnly()
     {
         Set("1 - Quick Stack", "HotkeyOpenChestOnly", true);
         InventoryGui gui = Gui();
@@ -174,7 +174,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J3_ExcludedVehiclesTombstonesAndLockedContainersAreSkipped()
+    public void ExcludedVehiclesTombstonesAndLockedContainersAreSkipped()
     {
         Localization.instance.AddWord("piece_chestreinforced", "Reinforced chest");
         Set("1 - Quick Stack", "Excluded", "piece_chest_blackmetal, $piece_chestprivate,reinforced chest");
@@ -217,7 +217,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J4_ReportComesWhenEveryContainerAnsweredOrAfterThreeSeconds()
+    public void ReportComesWhenEveryContainerAnsweredOrAfterThreeSeconds()
     {
         Put(_player.GetInventory(), Item("$wood", 10), 0, 1);
         Container ok = Chest("piece_chest_wood", new Vector3(2, 0, 0));
@@ -236,7 +236,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J4_RunWithoutContainersReportsAtOnceWhenShowMessageIsOn()
+    public void RunWithoutContainersReportsAtOnceWhenShowMessageIsOn()
     {
         Set("1 - Quick Stack", "ShowMessage", false);
         Press(KeyCode.G);
@@ -250,7 +250,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J5_SortOrdersTheBagMergesStacksAndLeavesHotbarAndEquippedItems()
+    public void SortOrdersTheBagMergesStacksAndLeavesHotbarAndEquippedItems()
     {
         Inventory inv = _player.GetInventory();
         var axe = Put(inv, Item("$axe", 1, 1, Type.OneHandedWeapon), 0, 0);
@@ -278,7 +278,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J6_ChestButtonAndKeySortTheOpenChest()
+    public void ChestButtonAndKeySortTheOpenChest()
     {
         InventoryGui gui = Gui();
         Container chest = Chest("piece_chest_wood", new Vector3(2, 0, 0));
@@ -300,7 +300,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J7_RowsBelowEquipmentAndQuickSlotsVisibleRowsAreLeftAlone()
+    public void RowsBelowEquipmentAndQuickSlotsVisibleRowsAreLeftAlone()
     {
         Inventory inv = _player.GetInventory();
         inv.m_height = 6;
@@ -330,7 +330,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J8_ButtonsAreClonesOfPlaceStacksWithItsStackAllCallSilenced()
+    public void ButtonsAreClonesOfPlaceStacksWithItsStackAllCallSilenced()
     {
         InventoryGui gui = Gui();
         Transform qs = gui.m_player.Find("QuickStackButton");
@@ -355,7 +355,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J8_WithoutPlaceStacksButtonAWarningAndNoButtons()
+    public void WithoutPlaceStacksButtonAWarningAndNoButtons()
     {
         InventoryGui gui = Gui(placeStacks: false);
         Assert.True(TestHost.Logged("[Warning] Place Stacks button or inventory panel not found; no Quick Stack button."));
@@ -365,7 +365,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J9_ButtonPlacementSizeLabelColourAndVisibilityFollowTheSettingsLive()
+    public void ButtonPlacementSizeLabelColourAndVisibilityFollowTheSettingsLive()
     {
         InventoryGui gui = Gui();
         var qs = (RectTransform)gui.m_player.Find("QuickStackButton");
@@ -403,7 +403,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J10_HotkeysDoNothingWhileTypingPausedDeadOrTeleporting()
+    public void HotkeysDoNothingWhileTypingPausedDeadOrTeleporting()
     {
         GameObject Window(string name)
         {
@@ -456,7 +456,7 @@ public class QuickStackTests
     }
 
     [Fact]
-    public void J11_LockedItemKeepsItsCellThroughASortAndShowsItsMarker()
+    public void LockedItemKeepsItsCellThroughASortAndShowsItsMarker()
     {
         InventoryGui gui = Gui();
         Inventory inv = _player.GetInventory();
