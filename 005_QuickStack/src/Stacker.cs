@@ -171,7 +171,7 @@ namespace QuickStack
             var list = new List<Container>();
             var seen = new HashSet<Container>();
             // Layer mask -1 covers all layers, and trigger colliders are included.
-            var hits = Physics.OverlapSphere(p.transform.position, radius, -1, QueryTriggerInteraction.Collide);
+            var hits = Physics.OverlapSphere(p.transform.position, radius, Physics.AllLayers, QueryTriggerInteraction.Collide);
             var excluded = Logic.ParseList(Plugin.Excluded.Value);
             long playerId = Game.instance.GetPlayerProfile().GetPlayerID();
 
