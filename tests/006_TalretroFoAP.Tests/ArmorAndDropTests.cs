@@ -6,7 +6,7 @@ using Talretro.FoAP;
 using UnityEngine;
 using Xunit;
 
-// J23-J27: the max-level armor bonus and the idol drops.
+// The max-level armor bonus and the idol drops.
 public class ArmorAndDropTests : Smithy
 {
     private static readonly int SeHash = "FoAP_ArmorClass".GetStableHashCode();
@@ -26,7 +26,7 @@ public class ArmorAndDropTests : Smithy
     }
 
     [Fact]
-    public void J23_FullMaxLevelArmorGivesItsClassBonus()
+    public void FullMaxLevelArmorGivesItsClassBonus()
     {
         Cfg.AbRequiredLevel.Value = 6;
         Cfg.AbFloor.Value = 100;
@@ -43,7 +43,7 @@ public class ArmorAndDropTests : Smithy
     }
 
     [Fact]
-    public void J24_MixedPiecesBorrowOneSetBonusInOrder()
+    public void MixedPiecesBorrowOneSetBonusInOrder()
     {
         Cfg.AbRequiredLevel.Value = 4;
         World();
@@ -104,7 +104,7 @@ public class ArmorAndDropTests : Smithy
     }
 
     [Fact]
-    public void J25_CreaturesDropIdolsByTierStarsAndSettings()
+    public void CreaturesDropIdolsByTierStarsAndSettings()
     {
         Cfg.ChanceOverrides.Value = "Greydwarf:25";
         Cfg.WeaponShare.Value = 100f;
@@ -125,7 +125,7 @@ public class ArmorAndDropTests : Smithy
     }
 
     [Fact]
-    public void J26_BossesDropBetweenMinAndMax()
+    public void BossesDropBetweenMinAndMax()
     {
         Cfg.BossIdolsMin.Value = 2;
         Cfg.BossIdolsMax.Value = 4;
@@ -139,7 +139,7 @@ public class ArmorAndDropTests : Smithy
     }
 
     [Fact]
-    public void J27_DropTableIsWrittenAfterAReload()
+    public void DropTableIsWrittenAfterAReload()
     {
         World();
         Humanoid greydwarf = Spawning();

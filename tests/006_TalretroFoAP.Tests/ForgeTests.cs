@@ -7,13 +7,13 @@ using Talretro.FoAP;
 using UnityEngine;
 using Xunit;
 
-// J1-J22: settings, the power plan, the refined stats and the Forge.
+// Settings, the power plan, the refined stats and the Forge.
 public class ForgeTests : Smithy
 {
     private static float F(int level) => Mathf.Pow(2.468f, -0.2f * Plan.Growth("Power", 1.35f, (level - 4) / 6f));
 
     [Fact]
-    public void J01_AdminSettingsComeFromTheServerAndTheServerSavesChanges()
+    public void AdminSettingsComeFromTheServerAndTheServerSavesChanges()
     {
         World();
         SynchronizationManager.ReceiveServerValues(true, new[]
@@ -36,7 +36,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J02_ConfigFileIsReloadedAfterItChangesOnDisk()
+    public void ConfigFileIsReloadedAfterItChangesOnDisk()
     {
         World();
         string path = TestHost.Plugin<Plugin>().Config.ConfigFilePath;
@@ -55,7 +55,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J03_PowerPlanCoversForgeRecipesAndSwapsIdols()
+    public void PowerPlanCoversForgeRecipesAndSwapsIdols()
     {
         Cfg.ItemOverrides.Value = "ArmorIronChest:Upgrader5Armor:12:3, HelmetIron:NoSuchIdol";
         Cfg.TierOverrides.Value = "AtgeirIron:3";
@@ -78,7 +78,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J04_WeaponDamageGrowsPastMaxQuality()
+    public void WeaponDamageGrowsPastMaxQuality()
     {
         World();
         Assert.Equal(68f, Of("SwordIron", 4).GetDamage(4, 0f).m_slash);
@@ -89,7 +89,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J05_ArmorGrowsPastMaxQuality()
+    public void ArmorGrowsPastMaxQuality()
     {
         World();
         Assert.Equal(26f, Of("ArmorIronChest", 4).GetArmor(4, 0f));
@@ -98,7 +98,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J06_ShieldBlockPowerGrowsAndItsArmorDoesNot()
+    public void ShieldBlockPowerGrowsAndItsArmorDoesNot()
     {
         World();
         Assert.Equal(45f, Of("ShieldIron", 4).GetBaseBlockPower(4));
@@ -107,7 +107,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J07_TwoHandedWeaponsBlockByWeaponBlockShare()
+    public void TwoHandedWeaponsBlockByWeaponBlockShare()
     {
         World();
         Assert.Equal(55f, Of("AtgeirIron", 10).GetBaseBlockPower(10));
@@ -117,7 +117,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J08_RefinedWeaponsCostLess()
+    public void RefinedWeaponsCostLess()
     {
         World();
         ItemDrop.ItemData sword = Carried("SwordIron", 10);
@@ -134,7 +134,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J09_HeavyArmorLosesPartOfItsSpeedPenalty()
+    public void HeavyArmorLosesPartOfItsSpeedPenalty()
     {
         World();
         Player.EquipItem(Of("ArmorIronChest", 7));
@@ -145,7 +145,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J10_TooltipShowsRefinedCostsAndSpeedThenRestores()
+    public void TooltipShowsRefinedCostsAndSpeedThenRestores()
     {
         World();
         ItemDrop.ItemData sword = Of("SwordIron", 4), chest = Of("ArmorIronChest", 4);
@@ -157,7 +157,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J11_TooltipDecimalsAreRounded()
+    public void TooltipDecimalsAreRounded()
     {
         World();
         ItemDrop.ItemData iron = Of("Iron", 1);
@@ -170,7 +170,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J12_ChanceIsRolledFreshWithPity()
+    public void ChanceIsRolledFreshWithPity()
     {
         Cfg.LevelOverrides.Value = "4:50";
         Cfg.FdEnabled.Value = false;
@@ -203,7 +203,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J13_FailureLosesLevelsOrBreaks()
+    public void FailureLosesLevelsOrBreaks()
     {
         Cfg.LevelOverrides.Value = "2:0, 4:0";
         World();
@@ -227,7 +227,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J14_IdolsAreRefundedOnFailure()
+    public void IdolsAreRefundedOnFailure()
     {
         Cfg.LevelOverrides.Value = "4:0";
         Cfg.IdolRefundOnFailure.Value = 50f;
@@ -238,7 +238,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J15_RefinedItemKeepsItsIdentityAndIsRepaired()
+    public void RefinedItemKeepsItsIdentityAndIsRepaired()
     {
         Cfg.LevelOverrides.Value = "4:100";
         Cfg.CsEnabled.Value = false;
@@ -253,7 +253,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J16_RefiningPastTheCapIsRefused()
+    public void RefiningPastTheCapIsRefused()
     {
         World();
         ItemDrop.ItemData sword = Carried("SwordIron", 10);
@@ -264,7 +264,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J17_CriticalSuccessAddsExtraLevels()
+    public void CriticalSuccessAddsExtraLevels()
     {
         Cfg.LevelOverrides.Value = "4:100";
         Cfg.CsChance0.Value = 100f;
@@ -278,7 +278,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J18_FailureHurtsThePlayer()
+    public void FailureHurtsThePlayer()
     {
         Cfg.LevelOverrides.Value = "4:0";
         Cfg.FdMinPct.Value = Cfg.FdMaxPct.Value = 10f;
@@ -293,7 +293,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J19_ExtraIdolsRaiseTheChanceAndAreSpent()
+    public void ExtraIdolsRaiseTheChanceAndAreSpent()
     {
         Cfg.LevelOverrides.Value = "4:0";
         Cfg.FdEnabled.Value = false;
@@ -318,7 +318,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J20_PanelShowsTheChanceLineOnce()
+    public void PanelShowsTheChanceLineOnce()
     {
         World();
         ItemDrop.ItemData sword = Carried("SwordIron", 4);
@@ -336,7 +336,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J21_BreakWarningIsHidden()
+    public void BreakWarningIsHidden()
     {
         World();
         Gui.SetRecipe(Recipe("SwordIron"), Carried("SwordIron", 4));
@@ -349,7 +349,7 @@ public class ForgeTests : Smithy
     }
 
     [Fact]
-    public void J22_ForgeTimeIsShortened()
+    public void ForgeTimeIsShortened()
     {
         Cfg.LevelOverrides.Value = "4:100";
         Cfg.CsEnabled.Value = false;
