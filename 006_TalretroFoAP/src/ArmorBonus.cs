@@ -332,8 +332,8 @@ namespace Talretro.FoAP
 
         private static void Apply(SE_Stats se, Dictionary<string, float> total, float s, List<string> classes)
         {
-            var hp = 0f; var stam = 0f; var eitr = 0f; var adr = 0f; var regen = 0f; var eregen = 0f;
-            var move = 0f; var flameAtk = 0f; var runC = 0f; var eitrMax = 0f; var staminaMax = 0f;
+            var hp = 0f; var stam = 0f; var eitr = 0f; var adr = 0f; var armor = 0f;
+            var move = 0f; var attackStamina = 0f; var runC = 0f; var eitrMax = 0f; var staminaMax = 0f;
             var hpMax = 0f;
             var dt = new HitData.DamageTypes();
             float v;
@@ -350,14 +350,14 @@ namespace Talretro.FoAP
                     case "eitrregen": eitr += f; break;
                     case "adrenalinegain": adr += f; break;
                     // Armor is added to m_addArmor as is, scaled by strength.
-                    case "armor": regen += kv.Value * s; break; // flat, not a percent
+                    case "armor": armor += kv.Value * s; break; // flat, not a percent
                     case "movespeed": move += f; break;
                     case "physicaldamage": dt.m_blunt += f; dt.m_slash += f; dt.m_pierce += f; break;
                     case "elementaldamage": dt.m_fire += f; dt.m_frost += f; dt.m_lightning += f; dt.m_poison += f; break;
                     case "spiritdamage": dt.m_spirit += f; break;
                     case "alldamage": dt.m_blunt += f; dt.m_slash += f; dt.m_pierce += f; dt.m_fire += f; dt.m_frost += f; dt.m_lightning += f; dt.m_poison += f; dt.m_spirit += f; break;
                     // Negated so that a positive config value lowers the cost.
-                    case "attackstamina": flameAtk -= f; break;
+                    case "attackstamina": attackStamina -= f; break;
                     case "runstamina": runC -= f; break;
                     case "maxhealth": hpMax += v; break;
                     case "maxstamina": staminaMax += v; break;
@@ -374,9 +374,9 @@ namespace Talretro.FoAP
             se.m_eitrRegenMultiplier = 1f + eitr;
             se.m_speedModifier = move;
             se.m_adrenalineModifier = adr;
-            se.m_attackStaminaUseModifier = flameAtk;
+            se.m_attackStaminaUseModifier = attackStamina;
             se.m_runStaminaDrainModifier = runC;
-            se.m_addArmor = regen;
+            se.m_addArmor = armor;
             se.m_percentigeDamageModifiers = dt;
             se.m_tooltip = "Helmet, chest and legs all at level " + Cfg.AbRequiredLevel.Value +
                 " or higher (" + string.Join("/", classes.ToArray()) + ").\n" +
