@@ -63,11 +63,11 @@ namespace Talretro.FoAP
                 // type returns unchanged.
                 if (!Cfg.WeaponBlockTwoHandedOnly.Value && wt == ItemDrop.ItemData.ItemType.OneHandedWeapon) th = true;
                 if (!th) return;
-                float platform = Plan.Mult(__instance, p, quality, false);
-                if (platform == 1f) return;
+                float mult = Plan.Mult(__instance, p, quality, false);
+                if (mult == 1f) return;
                 // Block gets WeaponBlockShare percent of the weapon's growth: a multiplier of 1.6
                 // at 50 gives 1.3.
-                float wm = 1f + (platform - 1f) * Mathf.Max(0f, Cfg.WeaponBlockShare.Value) / 100f;
+                float wm = 1f + (mult - 1f) * Mathf.Max(0f, Cfg.WeaponBlockShare.Value) / 100f;
                 __result = Plan.Whole(__instance.GetBaseBlockPower(max) * wm);
                 return;
             }
