@@ -49,7 +49,7 @@ namespace Talretro.FoAP
         private static readonly FieldInfo Queue = AccessTools.Field(typeof(Player), "m_actionQueue");
         private static void Postfix(Player __instance)
         {
-            float f = Plan.CostFactor(((Humanoid)__instance).GetCurrentWeapon());
+            float f = Plan.CostFactor(__instance.GetCurrentWeapon());
             if (f == 1f || Queue == null) return;
             IList q = Queue.GetValue(__instance) as IList;
             if (q == null || q.Count == 0) return;

@@ -334,8 +334,7 @@ namespace Talretro.FoAP
                 int refinedLevel = refinedItem != null ? Math.Max(0, refinedItem.m_quality) : 0;
                 // Damage scales by item level: x(1 + FdPerLevelPct/100 * level).
                 float levelMult = 1f + Math.Max(0f, Cfg.FdPerLevelPct.Value) * refinedLevel / 100f;
-                float minOfMax = p.GetMaxHealth() * UnityEngine.Random.Range(lo, hi) / 100f * levelMult;
-                float dmg = minOfMax;
+                float dmg = p.GetMaxHealth() * UnityEngine.Random.Range(lo, hi) / 100f * levelMult;
                 // Unless allowed to kill, the damage leaves the player at least 1 health.
                 if (!Cfg.FdCanKill.Value) dmg = Mathf.Min(dmg, p.GetHealth() - 1f);
                 if (dmg < 1f) return;
