@@ -278,7 +278,7 @@ namespace Talretro.FoAP
                     // Entries over three biomes go to WideMask, which is not used for tiering. A
                     // creature listed almost everywhere is therefore not placed by its deepest
                     // biome.
-                    if (BitCount((int)sd.m_biome) > 3) info.WideMask |= (int)sd.m_biome;
+                    if (BitCount((int)sd.m_biome) > MaxBiomesPerSpawner) info.WideMask |= (int)sd.m_biome;
                     else info.Mask |= (int)sd.m_biome;
                     // The best single entry is kept; rates are not summed across entries.
                     info.Rate = Math.Max(info.Rate, SpawnsPerHour(sd.m_spawnInterval, sd.m_spawnChance, sd.m_groupSizeMin, sd.m_groupSizeMax));
