@@ -180,14 +180,14 @@ namespace Talretro.FoAP
 
         /// <summary>
         /// What the numbers the game displays should be: rounded to whole numbers when
-        /// RoundStatsToHalfPoints is on, untouched otherwise.
+        /// RoundStats is on, untouched otherwise.
         /// </summary>
         public static float Whole(float v)
         {
-            return Cfg.RoundStats.Value ? Half(v) : v;
+            return Cfg.RoundStats.Value ? Round(v) : v;
         }
 
-        private static float Half(float v)
+        private static float Round(float v)
         {
             // AwayFromZero makes 2.5 round to 3 and -2.5 to -3, where the default rounding would
             // give 2.
@@ -207,17 +207,17 @@ namespace Talretro.FoAP
         /// </summary>
         public static void RoundDamage(ref HitData.DamageTypes d)
         {
-            d.m_damage = Half(d.m_damage);
-            d.m_blunt = Half(d.m_blunt);
-            d.m_slash = Half(d.m_slash);
-            d.m_pierce = Half(d.m_pierce);
-            d.m_chop = Half(d.m_chop);
-            d.m_pickaxe = Half(d.m_pickaxe);
-            d.m_fire = Half(d.m_fire);
-            d.m_frost = Half(d.m_frost);
-            d.m_lightning = Half(d.m_lightning);
-            d.m_poison = Half(d.m_poison);
-            d.m_spirit = Half(d.m_spirit);
+            d.m_damage = Round(d.m_damage);
+            d.m_blunt = Round(d.m_blunt);
+            d.m_slash = Round(d.m_slash);
+            d.m_pierce = Round(d.m_pierce);
+            d.m_chop = Round(d.m_chop);
+            d.m_pickaxe = Round(d.m_pickaxe);
+            d.m_fire = Round(d.m_fire);
+            d.m_frost = Round(d.m_frost);
+            d.m_lightning = Round(d.m_lightning);
+            d.m_poison = Round(d.m_poison);
+            d.m_spirit = Round(d.m_spirit);
         }
 
         /// <summary>
