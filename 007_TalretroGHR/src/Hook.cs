@@ -220,10 +220,10 @@ namespace Talretro.GHR
             // Each cut is clamped to 90%, so the product is at least 1% of base before the 0.1 s
             // floor. Example: base 2 s, level share 1 at 50% and skill factor 0.5 at 50% give 2 ×
             // 0.5 × 0.75 = 0.75 s.
-            float cut = baseTime
+            float time = baseTime
                 * (1f - Mathf.Clamp01(levelShare) * Mathf.Clamp(Cfg.HookReloadLevelCut.Value, 0f, 90f) / 100f)
                 * (1f - Mathf.Clamp01(skillFactor) * Mathf.Clamp(Cfg.HookReloadSkillCut.Value, 0f, 90f) / 100f);
-            return Mathf.Max(0.1f, cut);
+            return Mathf.Max(0.1f, time);
         }
 
         // 0..1 over the local player's Crossbows skill (type id 14).

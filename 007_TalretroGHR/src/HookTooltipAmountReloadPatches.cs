@@ -62,12 +62,12 @@ namespace Talretro.GHR
             }
             // The game's own result is replaced by a value computed afresh from the base reload
             // time.
-            float cut = Hook.ReloadTime(__instance.m_shared.m_attack.m_reloadTime, Hook.ShareOf(__instance), Hook.CrossbowSkill());
+            float reload = Hook.ReloadTime(__instance.m_shared.m_attack.m_reloadTime, Hook.ShareOf(__instance), Hook.CrossbowSkill());
             if (Cfg.LogDetails.Value)
             {
-                Plugin.Log.LogInfo($"Grappling hook level {__instance.m_quality}: reload {cut.ToString("0.##", CultureInfo.InvariantCulture)} s");
+                Plugin.Log.LogInfo($"Grappling hook level {__instance.m_quality}: reload {reload.ToString("0.##", CultureInfo.InvariantCulture)} s");
             }
-            __result = cut;
+            __result = reload;
         }
     }
 }
