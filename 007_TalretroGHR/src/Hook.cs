@@ -310,8 +310,8 @@ namespace Talretro.GHR
             if (Cfg.LogDetails.Value)
             {
                 // Invariant culture keeps a dot as the decimal mark whatever the system language.
-                System.Globalization.CultureInfo uc = System.Globalization.CultureInfo.InvariantCulture;
-                Plugin.Log.LogInfo($"Grappling hook level {it.m_quality}: rope length {__instance.m_maxLength.ToString("0.#", uc)}, pull speed {__instance.m_pullForce.ToString("0.#", uc)}");
+                System.Globalization.CultureInfo invariant = System.Globalization.CultureInfo.InvariantCulture;
+                Plugin.Log.LogInfo($"Grappling hook level {it.m_quality}: rope length {__instance.m_maxLength.ToString("0.#", invariant)}, pull speed {__instance.m_pullForce.ToString("0.#", invariant)}");
             }
         }
     }

@@ -25,9 +25,9 @@ namespace Talretro.GHR
             float range = share * Cfg.HookRangePercent.Value;
             float pull = share * Cfg.HookPullPercent.Value;
             // Whole percentages only, so 37.5 shows as 38.
-            const string uc = "0";
-            __result += $"\nRange: <color=orange>+{range.ToString(uc, CultureInfo.InvariantCulture)}%</color>" +
-                $"\nPull speed: <color=orange>+{pull.ToString(uc, CultureInfo.InvariantCulture)}%</color>";
+            const string wholePercent = "0";
+            __result += $"\nRange: <color=orange>+{range.ToString(wholePercent, CultureInfo.InvariantCulture)}%</color>" +
+                $"\nPull speed: <color=orange>+{pull.ToString(wholePercent, CultureInfo.InvariantCulture)}%</color>";
             float baseReload = item.m_shared.m_attack != null ? item.m_shared.m_attack.m_reloadTime : 0f;
             // The reload line appears only when the item has a positive base reload time.
             if (baseReload > 0f)
