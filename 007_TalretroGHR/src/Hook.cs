@@ -187,7 +187,7 @@ namespace Talretro.GHR
         // What a recipe line costs for an item of this quality: our own for the
         // hook's refines, vanilla for everything else.
         public static int AmountFor(Piece.Requirement r, int quality, int vanilla)
-            => quality >= 2 && s_active && s_refine.TryGetValue(r, out int cu) ? cu : vanilla;
+            => quality >= 2 && s_active && s_refine.TryGetValue(r, out int cost) ? cost : vanilla;
 
         public static bool IsHook(ItemDrop.ItemData it) =>
             it != null && it.m_dropPrefab != null && it.m_dropPrefab.name == Prefab;
