@@ -92,7 +92,7 @@ namespace UnityEngine
             hitInfo = default(RaycastHit);
             var ray = new Ray(origin, direction);
             bool found = false;
-            foreach (Collider c in s_colliders())
+            foreach (Collider c in LiveColliders())
             {
                 if (c.isTrigger || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (!c.bounds.IntersectRay(ray, out float d) || d > maxDistance) continue;
@@ -110,7 +110,7 @@ namespace UnityEngine
             => Raycast(origin, direction, out _, maxDistance, layerMask);
 
         // The enabled colliders on active objects that are still alive.
-        private static IEnumerable<Collider> s_colliders()
+        private static IEnumerable<Collider> LiveColliders()
         {
             Collider.s_all.RemoveAll(c => !c);
             foreach (Collider c in Collider.s_all.ToArray())

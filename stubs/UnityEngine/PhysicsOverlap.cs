@@ -16,7 +16,7 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var hits = new List<Collider>();
-            foreach (Collider c in s_colliders())
+            foreach (Collider c in LiveColliders())
             {
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
