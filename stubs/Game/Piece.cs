@@ -25,6 +25,4 @@ public partial class Piece : StaticTarget
     {
         s_allPieces.Remove(this);
     }
-
-    // A piece being placed is drawn as a ghost: on the ghost layer, not yet built.
 }
