@@ -15,7 +15,7 @@ public partial class ZNet : MonoBehaviour
 
     public DateTime GetTime()
     {
-        return new DateTime((long)(m_netTime * 10000000.0));
+        return new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     }
 
 
